@@ -16,8 +16,14 @@ wait_for() {
     return 1
 }
 
+# Stand-in of the configuration host (stubs/config-host), reached by K2_ServerAPI through http_proxy
+mkdir -p .run/config-host-temp
+nginx -p "$PWD/" -c "$PWD/stubs/config-host/nginx.conf" &
+echo $! > .run/config-host.nginx.pid
+wait_for http://127.0.0.1:8081/
+
 # K2_ServerAPI
-dotnet run --project 002_K2ServerAPI --no-build -- --urls http://127.0.0.1:5080 > .run/K2_ServerAPI.log 2>&1 &
+http_proxy=http://127.0.0.1:8081 dotnet run --project 002_K2ServerAPI --no-build -- --urls http://127.0.0.1:5080 > .run/K2_ServerAPI.log 2>&1 &
 echo $! > .run/K2_ServerAPI.pid
 wait_for http://127.0.0.1:5080/swagger/index.html
 echo "K2_ServerAPI on http://127.0.0.1:5080"
