@@ -9,21 +9,37 @@ dotnet build Backend.slnx -v q -nologo
 # wait_for URL: waits until the URL answers
 wait_for() {
     for i in $(seq 1 60); do
-        curl -s -o /dev/null "$1" && return 0
+        curl -sf -o /dev/null "$1" && return 0
         sleep 1
     done
     echo "not started: $1" >&2
     return 1
 }
 
+# SQL Server stand-in (stubs/SqlServer), one SQLite file per database in .run/sqldata
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 14330 --data .run/sqldata --schema K2=002_K2ServerAPI/sql/K2.sql > .run/SqlServer.log 2>&1 &
+echo $! > .run/SqlServer.pid
+
+# SMTP sink (Debian's python3-aiosmtpd): every mail is written to .run/smtp.log
+/usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:8025 > .run/smtp.log 2>&1 &
+echo $! > .run/smtp.pid
+
 # Stand-in of the configuration host (stubs/config-host), reached by K2_ServerAPI through http_proxy
 mkdir -p .run/config-host-temp
 nginx -p "$PWD/" -c "$PWD/stubs/config-host/nginx.conf" &
 echo $! > .run/config-host.nginx.pid
-wait_for http://127.0.0.1:8081/
+wait_for http://127.0.0.1:8081/remote.xml
 
 # K2_ServerAPI
-http_proxy=http://127.0.0.1:8081 dotnet run --project 002_K2ServerAPI --no-build -- --urls http://127.0.0.1:5080 > .run/K2_ServerAPI.log 2>&1 &
+http_proxy=http://127.0.0.1:8081 dotnet 002_K2ServerAPI/bin/Debug/net10.0/K2_ServerAPI.dll --urls http://127.0.0.1:5080 > .run/K2_ServerAPI.log 2>&1 &
 echo $! > .run/K2_ServerAPI.pid
 wait_for http://127.0.0.1:5080/swagger/index.html
 echo "K2_ServerAPI on http://127.0.0.1:5080"
+
+# K2_Server: fastcgi-mono-server4 on 127.0.0.1:9000 behind nginx on 127.0.0.1:8080
+fastcgi-mono-server4 /applications=/:"$PWD/003_K2Server/" /socket=tcp:127.0.0.1:9000 > .run/K2_Server-mono.log 2>&1 &
+echo $! > .run/K2_Server-mono.pid
+nginx -p "$PWD/" -c "$PWD/hosting/nginx.conf" > .run/K2_Server-nginx.log 2>&1 &
+echo $! > .run/K2_Server-nginx.pid
+wait_for "http://127.0.0.1:8080/RemoteConfig.asmx?wsdl"
+echo "K2_Server on http://127.0.0.1:8080 (RemoteConfig.asmx, LocalConfig.asmx)"

@@ -1,0 +1,37 @@
+using Xunit;
+
+namespace K2Tests
+{
+    public class RemoteConfigTests
+    {
+        [Fact]
+        public void UpdateRegistersTheConfigurationThatGetAndVerifyAnswer()
+        {
+            string serial = K2Requests.NewSerial();
+            string request = K2Requests.Configuration(serial);
+            string token = K2Requests.Token();
+
+            System.Xml.XmlElement updated = K2Requests.Post("updateconfiguration", request, token);
+            string code = updated.GetAttribute("code");
+            Assert.True(Guid.TryParse(code, out _));
+            Assert.Equal(code, K2Requests.Scalar("SELECT [ConfigurationGUID] FROM [EB_Serials] WHERE [Serial]=@p0", serial));
+            Assert.Equal(1L, Convert.ToInt64(K2Requests.Scalar("SELECT COUNT(*) FROM [EB_Configurations] WHERE [ConfigurationGUID]=@p0", code)));
+            Assert.Equal(updated.GetAttribute("host"), K2Requests.Scalar("SELECT [HostGUID] FROM [EB_ConfigurationsHosts] WHERE [ConfigurationGUID]=@p0 AND [HostName]='HOST0'", code));
+            Assert.Equal(updated.GetAttribute("company"), K2Requests.Scalar("SELECT [CompanyGUID] FROM [EB_ConfigurationsCompanies] WHERE [ConfigurationGUID]=@p0 AND [DBName]='DB0'", code));
+            Assert.Equal("ada@customer.example", K2Requests.Scalar("SELECT [Value] FROM [EB_ConfigurationsInformations] WHERE [ConfigurationGUID]=@p0 AND [Name]='EMAIL'", code));
+
+            Assert.Equal(code, K2Requests.Post("getconfiguration", request, token).GetAttribute("code"));
+
+            // The client verifies its configuration by the code, host and company identifiers it received
+            string verify = request.Replace("<Configuration>", "<Configuration ID=\"" + code + "\">").Replace("<Address ", "<Address ID=\"" + updated.GetAttribute("host") + "\" ")
+                .Replace("<Database ", "<Database ID=\"" + updated.GetAttribute("company") + "\" ");
+            Assert.Equal("True", K2Requests.Post("verifyconfiguration", verify, token).GetAttribute("Verified"));
+
+            // The thanks mail reaches the customer through the SMTP sink
+            string sink = Path.Combine(Api.Root, ".run", "smtp.log");
+            for (int i = 0; i < 50 && !File.ReadAllText(sink).Contains(code); i++)
+                Thread.Sleep(200);
+            Assert.Contains(code, File.ReadAllText(sink));
+        }
+    }
+}
