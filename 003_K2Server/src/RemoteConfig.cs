@@ -6,7 +6,7 @@ using K2Config;
 
 namespace K2_Server
 {
-	[WebService(Namespace = "http://www.vendor.example/M4GOConfigurations/")]
+	[WebService(Namespace = "http://www.belmevia.example/M4GOConfigurations/")]
 	[WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
 	[ToolboxItem(false)]
 	public class RemoteConfig : System.Web.Services.WebService

@@ -19,6 +19,15 @@ namespace K2_Server.Properties {
                 return ((bool)(this["LogVerbose"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080")]
+        public string K2ServerAPI {
+            get {
+                return ((string)(this["K2ServerAPI"]));
+            }
+        }
 
 	}
 
