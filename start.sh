@@ -17,12 +17,16 @@ wait_for() {
 }
 
 # SQL Server stand-in (stubs/SqlServer), one SQLite file per database in .run/sqldata
-dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 14330 --data .run/sqldata --schema K2=002_K2ServerAPI/sql/K2.sql > .run/SqlServer.log 2>&1 &
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 14330 --data .run/sqldata --schema K2=002_K2ServerAPI/sql/K2.sql --schema UPCompany1=004_UPOnLine/sql/UPCompany.sql > .run/SqlServer.log 2>&1 &
 echo $! > .run/SqlServer.pid
 
 # SMTP sink (Debian's python3-aiosmtpd): every mail is written to .run/smtp.log
 /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:8025 > .run/smtp.log 2>&1 &
 echo $! > .run/smtp.pid
+
+# ERP application server stand-in (stubs/ERPServer)
+dotnet stubs/ERPServer/bin/Debug/net10.0/ERPServer.dll --urls http://127.0.0.1:5090 > .run/ERPServer.log 2>&1 &
+echo $! > .run/ERPServer.pid
 
 # Stand-in of the configuration host (stubs/config-host), reached by K2_ServerAPI through http_proxy
 mkdir -p .run/config-host-temp
@@ -43,3 +47,12 @@ nginx -p "$PWD/" -c "$PWD/hosting/nginx.conf" > .run/K2_Server-nginx.log 2>&1 &
 echo $! > .run/K2_Server-nginx.pid
 wait_for "http://127.0.0.1:8080/RemoteConfig.asmx?wsdl"
 echo "K2_Server on http://127.0.0.1:8080 (RemoteConfig.asmx, LocalConfig.asmx)"
+
+# UP_OnLine: fastcgi-mono-server4 on 127.0.0.1:9001 behind nginx on 127.0.0.1:8082 ("/sync": the same build with
+# synchronous data queries and a company whose database does not open, for the tests)
+fastcgi-mono-server4 /applications=/:"$PWD/004_UPOnLine/",/sync:"$PWD/hosting/uponline-sync/" /socket=tcp:127.0.0.1:9001 > .run/UP_OnLine-mono.log 2>&1 &
+echo $! > .run/UP_OnLine-mono.pid
+nginx -p "$PWD/" -c "$PWD/hosting/uponline-nginx.conf" > .run/UP_OnLine-nginx.log 2>&1 &
+echo $! > .run/UP_OnLine-nginx.pid
+wait_for "http://127.0.0.1:8082/Data.asmx?wsdl"
+echo "UP_OnLine on http://127.0.0.1:8082 (Data.asmx, Services.asmx)"

@@ -157,7 +157,7 @@ namespace UP_OnLine
             if (m_NotifyWebManager != null && xmlResponse != null)
                 m_NotifyWebManager.DeleteNotify(ref xmlResponse, Company, User, Date, GUID);
 
-            FinalizeRequestManager();
+            FinalizeNotifyManager();
             return xmlResponse;
         }
 
@@ -195,8 +195,8 @@ namespace UP_OnLine
 
 
         /// <summary>
-        /// "UPRequestHandler" names the background service. All five request service-control
-        /// methods must use the same string.
+        /// "UPRequestHandlerWeb" names the background service, as the request service installs itself.
+        /// All five request service-control methods must use the same string.
         /// </summary>
         [WebMethod]
         public XmlDocument GetRequestServiceStatus()
@@ -205,7 +205,7 @@ namespace UP_OnLine
 
             InitRequestManager(false, System.Web.HttpContext.Current.Request, out xmlResponse);
             if (m_RequestWebManager != null && xmlResponse != null)
-                m_RequestWebManager.GetServiceStatus(ref xmlResponse, "UPRequestHandler");
+                m_RequestWebManager.GetServiceStatus(ref xmlResponse, "UPRequestHandlerWeb");
 
             FinalizeRequestManager();
             return xmlResponse;
@@ -217,7 +217,7 @@ namespace UP_OnLine
 
             InitRequestManager(false, System.Web.HttpContext.Current.Request, out xmlResponse);
             if (m_RequestWebManager != null && xmlResponse != null)
-                m_RequestWebManager.StartService(ref xmlResponse, "UPRequestHandler", WaitStatusMinutes);
+                m_RequestWebManager.StartService(ref xmlResponse, "UPRequestHandlerWeb", WaitStatusMinutes);
 
             FinalizeRequestManager();
             return xmlResponse;
@@ -230,7 +230,7 @@ namespace UP_OnLine
 
             InitRequestManager(false, System.Web.HttpContext.Current.Request, out xmlResponse);
             if (m_RequestWebManager != null && xmlResponse != null)
-                m_RequestWebManager.StopService(ref xmlResponse, "UPRequestHandler", WaitStatusMinutes);
+                m_RequestWebManager.StopService(ref xmlResponse, "UPRequestHandlerWeb", WaitStatusMinutes);
 
             FinalizeRequestManager();
             return xmlResponse;
@@ -243,7 +243,7 @@ namespace UP_OnLine
 
             InitRequestManager(false, System.Web.HttpContext.Current.Request, out xmlResponse);
             if (m_RequestWebManager != null && xmlResponse != null)
-                m_RequestWebManager.PauseService(ref xmlResponse, "UPRequestHandler", WaitStatusMinutes);
+                m_RequestWebManager.PauseService(ref xmlResponse, "UPRequestHandlerWeb", WaitStatusMinutes);
 
             FinalizeRequestManager();
             return xmlResponse;
@@ -256,7 +256,7 @@ namespace UP_OnLine
 
             InitRequestManager(false, System.Web.HttpContext.Current.Request, out xmlResponse);
             if (m_RequestWebManager != null && xmlResponse != null)
-                m_RequestWebManager.ContinueService(ref xmlResponse, "UPRequestHandler", WaitStatusMinutes);
+                m_RequestWebManager.ContinueService(ref xmlResponse, "UPRequestHandlerWeb", WaitStatusMinutes);
 
             FinalizeRequestManager();
             return xmlResponse;

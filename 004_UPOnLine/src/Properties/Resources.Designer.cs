@@ -48,11 +48,92 @@ namespace UP_OnLine.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Database of company {0} not opened: {1}.
+        /// </summary>
+        internal static string companyBadDatabase {
+            get {
+                return ResourceManager.GetString("companyBadDatabase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SQL database of the company not set..
+        /// </summary>
+        internal static string companyNoDatabase {
+            get {
+                return ResourceManager.GetString("companyNoDatabase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unknown company '{0}'..
+        /// </summary>
+        internal static string companyUnknown {
+            get {
+                return ResourceManager.GetString("companyUnknown", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to function queried.
         /// </summary>
         internal static string functionQueried {
             get {
                 return ResourceManager.GetString("functionQueried", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Notify not found..
+        /// </summary>
+        internal static string notifyNotFound {
+            get {
+                return ResourceManager.GetString("notifyNotFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Request from {0} not allowed..
+        /// </summary>
+        internal static string requestNotAllowed {
+            get {
+                return ResourceManager.GetString("requestNotAllowed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Request not found..
+        /// </summary>
+        internal static string requestNotFound {
+            get {
+                return ResourceManager.GetString("requestNotFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Setting {0} missing..
+        /// </summary>
+        internal static string settingMissing {
+            get {
+                return ResourceManager.GetString("settingMissing", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0} not completed: {1}..
+        /// </summary>
+        internal static string taskNotCompleted {
+            get {
+                return ResourceManager.GetString("taskNotCompleted", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unknown task '{0}'..
+        /// </summary>
+        internal static string taskUnknown {
+            get {
+                return ResourceManager.GetString("taskUnknown", resourceCulture);
             }
         }
         
