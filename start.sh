@@ -17,7 +17,8 @@ wait_for() {
 }
 
 # SQL Server stand-in (stubs/SqlServer), one SQLite file per database in .run/sqldata
-dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 14330 --data .run/sqldata --schema K2=002_K2ServerAPI/sql/K2.sql --schema UPCompany1=004_UPOnLine/sql/UPCompany.sql > .run/SqlServer.log 2>&1 &
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 14330 --data .run/sqldata --schema K2=002_K2ServerAPI/sql/K2.sql --schema UPCompany1=004_UPOnLine/sql/UPCompany.sql \
+    --schema UPCompany2=004_UPOnLine/sql/UPCompany.sql --schema UPM4GO=004_UPOnLine/sql/UPCompany.sql --schema UPNoService=004_UPOnLine/sql/UPCompany.sql > .run/SqlServer.log 2>&1 &
 echo $! > .run/SqlServer.pid
 
 # SMTP sink (Debian's python3-aiosmtpd): every mail is written to .run/smtp.log
@@ -48,6 +49,10 @@ echo $! > .run/K2_Server-nginx.pid
 wait_for "http://127.0.0.1:8080/RemoteConfig.asmx?wsdl"
 echo "K2_Server on http://127.0.0.1:8080 (RemoteConfig.asmx, LocalConfig.asmx)"
 
+# Mono's event log, where the request service writes, is one file per entry in .run/eventlog; the request service is
+# started below and by UP_OnLine's Services.asmx, whose host passes this on
+export MONO_EVENTLOG_TYPE=local:"$PWD/.run/eventlog"
+
 # UP_OnLine: fastcgi-mono-server4 on 127.0.0.1:9001 behind nginx on 127.0.0.1:8082 ("/sync": the same build with
 # synchronous data queries and a company whose database does not open, for the tests)
 fastcgi-mono-server4 /applications=/:"$PWD/004_UPOnLine/",/sync:"$PWD/hosting/uponline-sync/" /socket=tcp:127.0.0.1:9001 > .run/UP_OnLine-mono.log 2>&1 &
@@ -56,3 +61,13 @@ nginx -p "$PWD/" -c "$PWD/hosting/uponline-nginx.conf" > .run/UP_OnLine-nginx.lo
 echo $! > .run/UP_OnLine-nginx.pid
 wait_for "http://127.0.0.1:8082/Data.asmx?wsdl"
 echo "UP_OnLine on http://127.0.0.1:8082 (Data.asmx, Services.asmx)"
+
+# The request service (005) under Debian's mono-service, as the ServiceController stand-in starts it
+# (stubs/ServiceController/services.xml): lock file .run/UPRequestHandlerWeb.pid; stop, pause and continue with
+# SIGTERM, SIGUSR1 and SIGUSR2 to its pid. mono-service refuses to start while a stale lock file is there.
+running() { kill -0 "$(cat .run/UPRequestHandlerWeb.pid 2> /dev/null)" 2> /dev/null; }
+running || rm -f .run/UPRequestHandlerWeb.pid .run/UPRequestHandlerWeb.pid.paused
+mono-service -l:"$PWD/.run/UPRequestHandlerWeb.pid" -d:"$PWD/005_UPRequestServiceAPIweb/bin" -n:UPRequestHandlerWeb "$PWD/005_UPRequestServiceAPIweb/bin/UPRequestServiceAPIweb.exe"
+for i in $(seq 1 30); do running && break; sleep 1; done
+running || { echo "not started: UPRequestHandlerWeb" >&2; exit 1; }
+echo "UPRequestHandlerWeb running (pid $(cat .run/UPRequestHandlerWeb.pid), event log in .run/eventlog)"

@@ -1,4 +1,4 @@
--- Company database schema of UP_OnLine (SQL Server): the jobs, tasks, requests and notifies of one company, only the
+-- Company database schema of UP_OnLine (SQL Server): the jobs, tasks, requests, notifies and locks of one company, only the
 -- columns that UP_OnLine's web methods and the request service name.
 CREATE TABLE [dbo].[UP_Jobs] (
     [Job] nvarchar(64) NOT NULL,
@@ -52,5 +52,18 @@ CREATE TABLE [dbo].[UP_Notifies] (
     [Login] nvarchar(64) NOT NULL,
     [Description] nvarchar(1024) NULL,
     CONSTRAINT [PK_UP_Notifies] PRIMARY KEY CLUSTERED ([Login] ASC, [NotifyDate] ASC, [NotifyGUID] ASC)
+)
+GO
+-- A record that the request service holds while it executes it: the table and key, and the user, login, TB server,
+-- application and instance of the service that hold it.
+CREATE TABLE [dbo].[UP_Locks] (
+    [TableName] nvarchar(64) NOT NULL,
+    [LockKey] nvarchar(128) NOT NULL,
+    [Login] nvarchar(64) NOT NULL,
+    [LoginKey] varchar(64) NOT NULL,
+    [Server] nvarchar(64) NULL,
+    [Application] nvarchar(64) NULL,
+    [Instance] varchar(36) NULL,
+    CONSTRAINT [PK_UP_Locks] PRIMARY KEY CLUSTERED ([TableName] ASC, [LockKey] ASC)
 )
 GO

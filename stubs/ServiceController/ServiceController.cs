@@ -2,7 +2,9 @@
 // on this machine, where Mono's ServiceController throws NotImplementedException. It drives services run by Debian's
 // mono-service: services.xml (its path is built into this assembly) names the program and the lock file of each
 // service, and a name it lacks is not installed, as on Windows. Start runs mono-service; stop, pause and continue send
-// SIGTERM, SIGUSR1 and SIGUSR2 to the pid of the lock file; a marker file beside the lock file says paused.
+// SIGTERM, SIGUSR1 and SIGUSR2 to the pid of the lock file; a marker file beside the lock file says paused. mono-service
+// writes the lock file before it starts the service and catches the signals once it has started it: until then the
+// service is start pending and takes no control (a signal would end it).
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -46,8 +48,12 @@ namespace System.ServiceProcess
             {
                 if (m_Exe == null)
                     throw new InvalidOperationException("Service " + ServiceName + " was not found on computer '.'.");
-                if (RunningPid() == null)
+                string Pid = RunningPid();
+                if (Pid == null)
                     return ServiceControllerStatus.Stopped;
+                string Caught = File.ReadAllLines("/proc/" + Pid + "/status").FirstOrDefault(l => l.StartsWith("SigCgt:"));
+                if (Caught == null || (Convert.ToUInt64(Caught.Substring(7).Trim(), 16) & (1UL << 9)) == 0)
+                    return ServiceControllerStatus.StartPending;
                 return File.Exists(m_Lock + ".paused") ? ServiceControllerStatus.Paused : ServiceControllerStatus.Running;
             }
         }
@@ -58,6 +64,8 @@ namespace System.ServiceProcess
                 throw new InvalidOperationException("Cannot start service " + ServiceName + " on computer '.'.");
             if (!File.Exists(m_Exe))
                 throw new InvalidOperationException("Cannot start service " + ServiceName + " on computer '.': " + m_Exe + " not found.");
+            // mono-service refuses to start while the lock file of a service that ended without removing it is there
+            File.Delete(m_Lock);
             File.Delete(m_Lock + ".paused");
             Directory.CreateDirectory(Path.GetDirectoryName(m_Lock));
             using (Process MonoService = Process.Start(new ProcessStartInfo("mono-service", "-l:\"" + m_Lock + "\" -d:\"" + Path.GetDirectoryName(m_Exe) + "\" -n:" + ServiceName + " \"" + m_Exe + "\"") { UseShellExecute = false }))
@@ -100,11 +108,11 @@ namespace System.ServiceProcess
             return Pid.Length > 0 && Directory.Exists("/proc/" + Pid) ? Pid : null;
         }
 
-        // Sends the signal to a running service; not running (or already in the status) is refused as on Windows
+        // Sends the signal to a running or paused service; otherwise (or already in the status) it is refused as on Windows
         private void Signal(string SignalName, ServiceControllerStatus Unless, string Action)
         {
             ServiceControllerStatus Current = Status;
-            string Pid = Current != ServiceControllerStatus.Stopped && Current != Unless ? RunningPid() : null;
+            string Pid = (Current == ServiceControllerStatus.Running || Current == ServiceControllerStatus.Paused) && Current != Unless ? RunningPid() : null;
             if (Pid == null)
                 throw new InvalidOperationException("Cannot " + Action + " service " + ServiceName + " on computer '.'.");
             using (Process Kill = Process.Start(new ProcessStartInfo("kill", "-" + SignalName + " " + Pid) { UseShellExecute = false }))

@@ -8,6 +8,7 @@ namespace K2Tests
     /// Services.asmx of the hosted UP_OnLine against the UPCompany1 database of the SQL Server stand-in. The rows that no
     /// web method writes (jobs, tasks, notifies, the request service's outcome) are written here as the others would.
     /// </summary>
+    [Collection("UPRequestService")]
     public class UPOnLineServicesTests
     {
         private readonly string m_Id = Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -103,6 +104,8 @@ namespace K2Tests
             Assert.Equal(new[] { "Request not found." }, UPOnLine.Log(Call("DeleteRequest", Delete)));
             Assert.Equal(new[] { "Request not found." }, UPOnLine.Log(Call("GetRequestLog", ("Company", "UPCompany1"), ("RequestGUID", GUID), ("RequestDate", Date))));
             Assert.Equal(new[] { "Unknown company 'Nowhere'." }, UPOnLine.Log(Call("RetryRequest", ("Company", "Nowhere"), ("RequestGUID", GUID), ("RequestDate", Date), ("RunAt", Date))));
+            // The retried request would be due tomorrow
+            Call("DeleteRequest", ("Company", "UPCompany1"), ("Date", Date), ("GUID", "S2" + m_Id));
         }
 
         [Fact]
@@ -129,17 +132,32 @@ namespace K2Tests
         [Fact]
         public void ServicesAreControlledThroughTheirRegistry()
         {
-            // UPNotifyHandler is not installed; UPRequestHandlerWeb is, and stopped
+            // UPNotifyHandler is not installed; UPRequestHandlerWeb is, and running (start.sh starts it)
             foreach (string Method in new[] { "GetNotifyServiceStatus", "StartNotifyService", "StopNotifyService", "PauseNotifyService", "ContinueNotifyService" })
             {
                 XElement Answer = Method.StartsWith("Get") ? Call(Method) : Call(Method, ("WaitStatusMinutes", 1));
                 Assert.Equal(new[] { "Service UPNotifyHandler was not found on computer '.'." }, UPOnLine.Log(Answer));
             }
-            Assert.Equal("Stopped", Call("GetRequestServiceStatus").Element("Service").Attribute("status").Value);
-            foreach (string Control in new[] { "Stop", "Pause", "Continue" })
-                Assert.Equal(new[] { "Cannot " + Control.ToLower() + " service UPRequestHandlerWeb on computer '.'." }, UPOnLine.Log(Call(Control + "RequestService", ("WaitStatusMinutes", 1))));
-            // Until the request service is built, its program is missing
-            Assert.StartsWith("Cannot start service UPRequestHandlerWeb on computer '.': ", Assert.Single(UPOnLine.Log(Call("StartRequestService", ("WaitStatusMinutes", 1)))));
+            Assert.Equal("Running", Call("GetRequestServiceStatus").Element("Service").Attribute("status").Value);
+            string[] Refused(string Control) => new[] { "Cannot " + Control.ToLower() + " service UPRequestHandlerWeb on computer '.'." };
+            void Control(string Name, string Status)
+            {
+                XElement Answer = Call(Name + "RequestService", ("WaitStatusMinutes", 1));
+                Assert.Empty(UPOnLine.Log(Answer));
+                Assert.Equal(Status, Answer.Element("Service").Attribute("status").Value);
+            }
+            Assert.Equal(Refused("Start"), UPOnLine.Log(Call("StartRequestService", ("WaitStatusMinutes", 1))));
+
+            // A stop, start, pause and continue cycle, which leaves it running; paused, it holds a due request
+            Control("Stop", "Stopped");
+            Assert.Equal(Refused("Pause"), UPOnLine.Log(Call("PauseRequestService", ("WaitStatusMinutes", 1))));
+            Control("Start", "Running");
+            Control("Pause", "Paused");
+            var Request = UPRequestServiceTests.NewRequest("UPCompany1", "<P/>");
+            Thread.Sleep(6000);
+            Assert.Equal("0", UPRequestServiceTests.Outcome("UPCompany1", Request)[0]);
+            Control("Continue", "Running");
+            Assert.True(UPRequestServiceTests.Until(() => UPRequestServiceTests.Outcome("UPCompany1", Request)[0] == "1"));
         }
     }
 }
