@@ -9,6 +9,8 @@ using Xunit;
 
 namespace K2Tests
 {
+    // One at a time: K2_ServerAPI keeps one token an address, and makes it on the first request
+    [Collection("K2Token")]
     public class RemoteConfigRulesTests
     {
         private static bool GetSerials(string Modules, out List<string> Serials, out string WebSubscription, out bool NFS, string UserInfo = "")

@@ -2,6 +2,8 @@ using Xunit;
 
 namespace K2Tests
 {
+    // One at a time: K2_ServerAPI keeps one token an address, and makes it on the first request
+    [Collection("K2Token")]
     public class RemoteConfigTests
     {
         [Fact]
