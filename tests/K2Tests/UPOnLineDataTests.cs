@@ -1,3 +1,4 @@
+using System.Data.SqlClient;
 using System.Net.Http;
 using System.Text;
 using System.Xml.Linq;
@@ -24,6 +25,31 @@ namespace K2Tests
             XElement Result = Answer.Descendants(Ns + (Method + "Result")).Single().Element("UP_OnLine");
             Assert.NotNull(Result);
             return Result;
+        }
+
+        // Calls the web method of Services.asmx
+        internal static XElement Services(string Method, params (string Name, object Value)[] Parameters)
+        {
+            return Call("", "Services", Method, Parameters);
+        }
+
+        // Runs the SQL on UPCompany1's database; answers the rows it reads
+        internal static List<object[]> Sql(string Text, params (string Name, object Value)[] Parameters)
+        {
+            using SqlConnection Connection = new SqlConnection("Data Source=127.0.0.1,14330;Initial Catalog=UPCompany1;User ID=up;Password=up");
+            Connection.Open();
+            using SqlCommand Command = new SqlCommand(Text, Connection);
+            foreach (var (Name, Value) in Parameters)
+                Command.Parameters.AddWithValue(Name, Value);
+            using SqlDataReader Reader = Command.ExecuteReader();
+            List<object[]> Rows = new List<object[]>();
+            while (Reader.Read())
+            {
+                object[] Row = new object[Reader.FieldCount];
+                Reader.GetValues(Row);
+                Rows.Add(Row);
+            }
+            return Rows;
         }
 
         // The texts of the answer's web log

@@ -1,4 +1,3 @@
-using System.Data.SqlClient;
 using System.Xml.Linq;
 using Xunit;
 
@@ -13,29 +12,6 @@ namespace K2Tests
     {
         private readonly string m_Id = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        private static List<object[]> Sql(string Text, params (string Name, object Value)[] Parameters)
-        {
-            using SqlConnection Connection = new SqlConnection("Data Source=127.0.0.1,14330;Initial Catalog=UPCompany1;User ID=up;Password=up");
-            Connection.Open();
-            using SqlCommand Command = new SqlCommand(Text, Connection);
-            foreach (var (Name, Value) in Parameters)
-                Command.Parameters.AddWithValue(Name, Value);
-            using SqlDataReader Reader = Command.ExecuteReader();
-            List<object[]> Rows = new List<object[]>();
-            while (Reader.Read())
-            {
-                object[] Row = new object[Reader.FieldCount];
-                Reader.GetValues(Row);
-                Rows.Add(Row);
-            }
-            return Rows;
-        }
-
-        private static XElement Call(string Method, params (string, object)[] Parameters)
-        {
-            return UPOnLine.Call("", "Services", Method, Parameters);
-        }
-
         // The rows of the answer below its companies, as the values of the attributes named
         private static string[] Rows(XElement Answer, string Row, string Attribute)
         {
@@ -49,29 +25,29 @@ namespace K2Tests
             DateTime Date = new DateTime(2024, 5, 6, 7, 8, 9);
             foreach (string User in new[] { A, B })
             {
-                Sql("INSERT INTO [UP_Jobs] ([Job], [Description]) VALUES (@Job, @Job)", ("@Job", "J" + User));
-                Sql("INSERT INTO [UP_Tasks] ([Task], [Login], [Job], [Parameters]) VALUES (@Task, @Login, @Job, '<P/>')", ("@Task", "T" + User), ("@Login", User), ("@Job", "J" + User));
-                Sql("INSERT INTO [UP_Notifies] ([NotifyGUID], [NotifyDate], [Login], [Description]) VALUES (@GUID, @Date, @Login, 'done')", ("@GUID", "N" + User), ("@Date", Date), ("@Login", User));
+                UPOnLine.Sql("INSERT INTO [UP_Jobs] ([Job], [Description]) VALUES (@Job, @Job)", ("@Job", "J" + User));
+                UPOnLine.Sql("INSERT INTO [UP_Tasks] ([Task], [Login], [Job], [Parameters]) VALUES (@Task, @Login, @Job, '<P/>')", ("@Task", "T" + User), ("@Login", User), ("@Job", "J" + User));
+                UPOnLine.Sql("INSERT INTO [UP_Notifies] ([NotifyGUID], [NotifyDate], [Login], [Description]) VALUES (@GUID, @Date, @Login, 'done')", ("@GUID", "N" + User), ("@Date", Date), ("@Login", User));
             }
 
-            Assert.Equal(new[] { "J" + A }, Rows(Call("EnumJobs", ("Company", ""), ("Job", "J" + A)), "Job", "Job"));
-            Assert.Superset(new HashSet<string>() { "J" + A, "J" + B }, Rows(Call("EnumJobs", ("Company", "UPCompany1"), ("Job", "")), "Job", "Job").ToHashSet());
-            Assert.Equal(new[] { "T" + B }, Rows(Call("EnumTasks", ("Company", ""), ("User", B)), "Task", "Task"));
-            Assert.Superset(new HashSet<string>() { "T" + A, "T" + B }, Rows(Call("EnumTasks", ("Company", ""), ("User", "")), "Task", "Task").ToHashSet());
-            Assert.Equal(new[] { "N" + A }, Rows(Call("EnumNotifies", ("Company", ""), ("User", A)), "Notify", "NotifyGUID"));
-            Assert.Superset(new HashSet<string>() { "N" + A, "N" + B }, Rows(Call("EnumNotifies", ("Company", "UPCompany1"), ("User", "")), "Notify", "NotifyGUID").ToHashSet());
+            Assert.Equal(new[] { "J" + A }, Rows(UPOnLine.Services("EnumJobs", ("Company", ""), ("Job", "J" + A)), "Job", "Job"));
+            Assert.Superset(new HashSet<string>() { "J" + A, "J" + B }, Rows(UPOnLine.Services("EnumJobs", ("Company", "UPCompany1"), ("Job", "")), "Job", "Job").ToHashSet());
+            Assert.Equal(new[] { "T" + B }, Rows(UPOnLine.Services("EnumTasks", ("Company", ""), ("User", B)), "Task", "Task"));
+            Assert.Superset(new HashSet<string>() { "T" + A, "T" + B }, Rows(UPOnLine.Services("EnumTasks", ("Company", ""), ("User", "")), "Task", "Task").ToHashSet());
+            Assert.Equal(new[] { "N" + A }, Rows(UPOnLine.Services("EnumNotifies", ("Company", ""), ("User", A)), "Notify", "NotifyGUID"));
+            Assert.Superset(new HashSet<string>() { "N" + A, "N" + B }, Rows(UPOnLine.Services("EnumNotifies", ("Company", "UPCompany1"), ("User", "")), "Notify", "NotifyGUID").ToHashSet());
 
             (string, object)[] Notify = { ("Company", "UPCompany1"), ("User", A), ("Date", Date), ("GUID", "N" + A) };
-            Assert.Empty(UPOnLine.Log(Call("DeleteNotify", Notify)));
-            Assert.Empty(Rows(Call("EnumNotifies", ("Company", ""), ("User", A)), "Notify", "NotifyGUID"));
-            Assert.Equal(new[] { "Notify not found." }, UPOnLine.Log(Call("DeleteNotify", Notify)));
+            Assert.Empty(UPOnLine.Log(UPOnLine.Services("DeleteNotify", Notify)));
+            Assert.Empty(Rows(UPOnLine.Services("EnumNotifies", ("Company", ""), ("User", A)), "Notify", "NotifyGUID"));
+            Assert.Equal(new[] { "Notify not found." }, UPOnLine.Log(UPOnLine.Services("DeleteNotify", Notify)));
         }
 
         [Fact]
         public void RequestsAreStoredFilteredRetriedLoggedAndDeleted()
         {
             string User = "r" + m_Id;
-            XElement New = Call("NewRequest", ("Company", "UPCompany1"), ("Login", User), ("Description", "Import"), ("Job", "JImport"),
+            XElement New = UPOnLine.Services("NewRequest", ("Company", "UPCompany1"), ("Login", User), ("Description", "Import"), ("Job", "JImport"),
                 ("Flt_UseDefault", false), ("Flt_ViewNameLike", "V%"), ("Flt_FromCategory", "C1"), ("Flt_ToCategory", "C9"), ("Flt_FromUniqueID", "U1"), ("Flt_ToUniqueId", "U9"), ("Flt_ReferenceLike", "R%"),
                 ("Set_UseDefault", false), ("Set_HideExistingDocuments", true), ("Set_SkipExistingDocuments", false), ("Set_UpdateExistingDocuments", true), ("Set_ShowHiddenDocuments", true),
                 ("Set_MaxRecords", 25), ("Set_ContinuousRun", true), ("Parameters", "<P><X>1</X></P>"));
@@ -79,45 +55,45 @@ namespace K2Tests
             XElement Request = New.Element("Company").Element("Request");
             string GUID = Request.Attribute("RequestGUID").Value;
             DateTime Date = (DateTime)Request.Attribute("RequestDate");
-            object[] Stored = Sql("SELECT [Login], [Description], [Job], [Flt_UseDefault], [Flt_ViewNameLike], [Flt_FromCategory], [Flt_ToCategory], [Flt_FromUniqueID], [Flt_ToUniqueId], [Flt_ReferenceLike], " +
+            object[] Stored = UPOnLine.Sql("SELECT [Login], [Description], [Job], [Flt_UseDefault], [Flt_ViewNameLike], [Flt_FromCategory], [Flt_ToCategory], [Flt_FromUniqueID], [Flt_ToUniqueId], [Flt_ReferenceLike], " +
                 "[Set_UseDefault], [Set_HideExistingDocuments], [Set_SkipExistingDocuments], [Set_UpdateExistingDocuments], [Set_ShowHiddenDocuments], [Set_MaxRecords], [Set_ContinuousRun], [Parameters], [Status], [RunAt] " +
                 "FROM [UP_Requests] WHERE [RequestGUID] = @GUID AND [RequestDate] = @Date", ("@GUID", GUID), ("@Date", Date)).Single();
             Assert.Equal(new object[] { User, "Import", "JImport", false, "V%", "C1", "C9", "U1", "U9", "R%", false, true, false, true, true, 25, true, "<P><X>1</X></P>", (short)0, DBNull.Value }, Stored);
 
             // The request service's outcome: one executed, one failed with its log
             foreach (var (Status, Log) in new[] { (1, "executed"), (2, "failed: no such job") })
-                Sql("INSERT INTO [UP_Requests] ([RequestGUID], [RequestDate], [Login], [Job], [Status], [Log]) VALUES (@GUID, @Date, @Login, 'JImport', @Status, @Log)",
+                UPOnLine.Sql("INSERT INTO [UP_Requests] ([RequestGUID], [RequestDate], [Login], [Job], [Status], [Log]) VALUES (@GUID, @Date, @Login, 'JImport', @Status, @Log)",
                     ("@GUID", "S" + Status + m_Id), ("@Date", Date), ("@Login", User), ("@Status", Status), ("@Log", Log));
-            string[] Enum(bool SuccessAlso, bool FailedAlso) => Rows(Call("EnumRequests", ("Company", ""), ("User", User), ("SuccessAlso", SuccessAlso), ("FailedAlso", FailedAlso)), "Request", "RequestGUID");
+            string[] Enum(bool SuccessAlso, bool FailedAlso) => Rows(UPOnLine.Services("EnumRequests", ("Company", ""), ("User", User), ("SuccessAlso", SuccessAlso), ("FailedAlso", FailedAlso)), "Request", "RequestGUID");
             Assert.Equal(new[] { GUID }, Enum(false, false));
             Assert.Equal(new[] { GUID, "S1" + m_Id }, Enum(true, false).Order());
             Assert.Equal(new[] { GUID, "S2" + m_Id }, Enum(false, true).Order());
             Assert.Equal(3, Enum(true, true).Length);
 
             (string, object)[] Failed = { ("Company", "UPCompany1"), ("RequestGUID", "S2" + m_Id), ("RequestDate", Date) };
-            Assert.Equal("failed: no such job", Call("GetRequestLog", Failed).Element("Company").Element("Request").Attribute("Log").Value);
-            XElement Retried = Call("RetryRequest", Failed.Append(("RunAt", Date.AddDays(1))).ToArray()).Element("Company").Element("Request");
+            Assert.Equal("failed: no such job", UPOnLine.Services("GetRequestLog", Failed).Element("Company").Element("Request").Attribute("Log").Value);
+            XElement Retried = UPOnLine.Services("RetryRequest", Failed.Append(("RunAt", Date.AddDays(1))).ToArray()).Element("Company").Element("Request");
             Assert.Equal(new[] { "0", Date.AddDays(1).ToString("s") }, new[] { Retried.Attribute("Status").Value, Retried.Attribute("RunAt").Value });
 
             (string, object)[] Delete = { ("Company", "UPCompany1"), ("Date", Date), ("GUID", GUID) };
-            Assert.Empty(UPOnLine.Log(Call("DeleteRequest", Delete)));
-            Assert.Equal(new[] { "Request not found." }, UPOnLine.Log(Call("DeleteRequest", Delete)));
-            Assert.Equal(new[] { "Request not found." }, UPOnLine.Log(Call("GetRequestLog", ("Company", "UPCompany1"), ("RequestGUID", GUID), ("RequestDate", Date))));
-            Assert.Equal(new[] { "Unknown company 'Nowhere'." }, UPOnLine.Log(Call("RetryRequest", ("Company", "Nowhere"), ("RequestGUID", GUID), ("RequestDate", Date), ("RunAt", Date))));
+            Assert.Empty(UPOnLine.Log(UPOnLine.Services("DeleteRequest", Delete)));
+            Assert.Equal(new[] { "Request not found." }, UPOnLine.Log(UPOnLine.Services("DeleteRequest", Delete)));
+            Assert.Equal(new[] { "Request not found." }, UPOnLine.Log(UPOnLine.Services("GetRequestLog", ("Company", "UPCompany1"), ("RequestGUID", GUID), ("RequestDate", Date))));
+            Assert.Equal(new[] { "Unknown company 'Nowhere'." }, UPOnLine.Log(UPOnLine.Services("RetryRequest", ("Company", "Nowhere"), ("RequestGUID", GUID), ("RequestDate", Date), ("RunAt", Date))));
             // The retried request would be due tomorrow
-            Call("DeleteRequest", ("Company", "UPCompany1"), ("Date", Date), ("GUID", "S2" + m_Id));
+            UPOnLine.Services("DeleteRequest", ("Company", "UPCompany1"), ("Date", Date), ("GUID", "S2" + m_Id));
         }
 
         [Fact]
         public void ScheduleTaskMakesARequestOfTheTask()
         {
             DateTime RunAt = new DateTime(2031, 1, 2, 3, 4, 5);
-            Sql("INSERT INTO [UP_Tasks] ([Task], [Login], [Description], [Job], [Parameters]) VALUES (@Task, 'tasker', 'Nightly', 'JNight', '<P/>')", ("@Task", "S" + m_Id));
-            XElement Request = Call("ScheduleTask", ("Company", "UPCompany1"), ("Task", "S" + m_Id), ("RunAt", RunAt), ("FirstStepAuxParameters", "<Aux/>")).Element("Company").Element("Request");
-            object[] Stored = Sql("SELECT [Login], [Description], [Job], [Task], [Parameters], [AuxParameters], [RunAt], [Status] FROM [UP_Requests] WHERE [RequestGUID] = @GUID",
+            UPOnLine.Sql("INSERT INTO [UP_Tasks] ([Task], [Login], [Description], [Job], [Parameters]) VALUES (@Task, 'tasker', 'Nightly', 'JNight', '<P/>')", ("@Task", "S" + m_Id));
+            XElement Request = UPOnLine.Services("ScheduleTask", ("Company", "UPCompany1"), ("Task", "S" + m_Id), ("RunAt", RunAt), ("FirstStepAuxParameters", "<Aux/>")).Element("Company").Element("Request");
+            object[] Stored = UPOnLine.Sql("SELECT [Login], [Description], [Job], [Task], [Parameters], [AuxParameters], [RunAt], [Status] FROM [UP_Requests] WHERE [RequestGUID] = @GUID",
                 ("@GUID", Request.Attribute("RequestGUID").Value)).Single();
             Assert.Equal(new object[] { "tasker", "Nightly", "JNight", "S" + m_Id, "<P/>", "<Aux/>", RunAt, (short)0 }, Stored);
-            Assert.Equal(new[] { "Unknown task 'none'." }, UPOnLine.Log(Call("ScheduleTask", ("Company", "UPCompany1"), ("Task", "none"), ("RunAt", RunAt), ("FirstStepAuxParameters", ""))));
+            Assert.Equal(new[] { "Unknown task 'none'." }, UPOnLine.Log(UPOnLine.Services("ScheduleTask", ("Company", "UPCompany1"), ("Task", "none"), ("RunAt", RunAt), ("FirstStepAuxParameters", ""))));
         }
 
         [Fact]
@@ -135,22 +111,22 @@ namespace K2Tests
             // UPNotifyHandler is not installed; UPRequestHandlerWeb is, and running (start.sh starts it)
             foreach (string Method in new[] { "GetNotifyServiceStatus", "StartNotifyService", "StopNotifyService", "PauseNotifyService", "ContinueNotifyService" })
             {
-                XElement Answer = Method.StartsWith("Get") ? Call(Method) : Call(Method, ("WaitStatusMinutes", 1));
+                XElement Answer = Method.StartsWith("Get") ? UPOnLine.Services(Method) : UPOnLine.Services(Method, ("WaitStatusMinutes", 1));
                 Assert.Equal(new[] { "Service UPNotifyHandler was not found on computer '.'." }, UPOnLine.Log(Answer));
             }
-            Assert.Equal("Running", Call("GetRequestServiceStatus").Element("Service").Attribute("status").Value);
+            Assert.Equal("Running", UPOnLine.Services("GetRequestServiceStatus").Element("Service").Attribute("status").Value);
             string[] Refused(string Control) => new[] { "Cannot " + Control.ToLower() + " service UPRequestHandlerWeb on computer '.'." };
             void Control(string Name, string Status)
             {
-                XElement Answer = Call(Name + "RequestService", ("WaitStatusMinutes", 1));
+                XElement Answer = UPOnLine.Services(Name + "RequestService", ("WaitStatusMinutes", 1));
                 Assert.Empty(UPOnLine.Log(Answer));
                 Assert.Equal(Status, Answer.Element("Service").Attribute("status").Value);
             }
-            Assert.Equal(Refused("Start"), UPOnLine.Log(Call("StartRequestService", ("WaitStatusMinutes", 1))));
+            Assert.Equal(Refused("Start"), UPOnLine.Log(UPOnLine.Services("StartRequestService", ("WaitStatusMinutes", 1))));
 
             // A stop, start, pause and continue cycle, which leaves it running; paused, it holds a due request
             Control("Stop", "Stopped");
-            Assert.Equal(Refused("Pause"), UPOnLine.Log(Call("PauseRequestService", ("WaitStatusMinutes", 1))));
+            Assert.Equal(Refused("Pause"), UPOnLine.Log(UPOnLine.Services("PauseRequestService", ("WaitStatusMinutes", 1))));
             Control("Start", "Running");
             Control("Pause", "Paused");
             var Request = UPRequestServiceTests.NewRequest("UPCompany1", "<P/>");

@@ -1,4 +1,3 @@
-using System.Data.SqlClient;
 using System.Xml.Linq;
 using Xunit;
 
@@ -11,22 +10,17 @@ namespace K2Tests
     [Collection("UPRequestService")]
     public class UPRequestServiceTests
     {
-        private static XElement Call(string Method, params (string, object)[] Parameters)
-        {
-            return UPOnLine.Call("", "Services", Method, Parameters);
-        }
-
         // A request of upuser, due at once; answers its GUID and date
         internal static (string GUID, DateTime Date) NewRequest(string Company, string Parameters)
         {
-            XElement Request = Call("NewRequest", ("Company", Company), ("Login", "upuser"), ("Description", "test"), ("Job", "JImport"), ("Parameters", Parameters)).Element("Company").Element("Request");
+            XElement Request = UPOnLine.Services("NewRequest", ("Company", Company), ("Login", "upuser"), ("Description", "test"), ("Job", "JImport"), ("Parameters", Parameters)).Element("Company").Element("Request");
             return (Request.Attribute("RequestGUID").Value, (DateTime)Request.Attribute("RequestDate"));
         }
 
         // The request's Status and Log, as GetRequestLog answers them
         internal static string[] Outcome(string Company, (string GUID, DateTime Date) Request)
         {
-            XElement Row = Call("GetRequestLog", ("Company", Company), ("RequestGUID", Request.GUID), ("RequestDate", Request.Date)).Element("Company").Element("Request");
+            XElement Row = UPOnLine.Services("GetRequestLog", ("Company", Company), ("RequestGUID", Request.GUID), ("RequestDate", Request.Date)).Element("Company").Element("Request");
             return new[] { Row.Attribute("Status").Value, (string)Row.Attribute("Log") };
         }
 
@@ -43,16 +37,6 @@ namespace K2Tests
                 if (Condition())
                     return true;
             return false;
-        }
-
-        private static void Sql(string Company, string Text, params (string Name, object Value)[] Parameters)
-        {
-            using SqlConnection Connection = new SqlConnection("Data Source=127.0.0.1,14330;Initial Catalog=" + Company + ";User ID=up;Password=up");
-            Connection.Open();
-            using SqlCommand Command = new SqlCommand(Text, Connection);
-            foreach (var (Name, Value) in Parameters)
-                Command.Parameters.AddWithValue(Name, Value);
-            Command.ExecuteNonQuery();
         }
 
         [Fact]
@@ -73,7 +57,7 @@ namespace K2Tests
             Assert.Equal("2", Outcome("UPCompany1", Failed)[0]);
             Assert.StartsWith("parameters are not XML", Outcome("UPCompany1", Failed)[1]);
             Assert.Equal("1", Outcome("UPCompany2", SingleLogin)[0]);
-            Assert.Contains(Executed.GUID, Call("EnumRequests", ("Company", "UPCompany1"), ("User", "upuser"), ("SuccessAlso", true), ("FailedAlso", false)).Elements("Company").Elements("Request").Select(r => r.Attribute("RequestGUID").Value));
+            Assert.Contains(Executed.GUID, UPOnLine.Services("EnumRequests", ("Company", "UPCompany1"), ("User", "upuser"), ("SuccessAlso", true), ("FailedAlso", false)).Elements("Company").Elements("Request").Select(r => r.Attribute("RequestGUID").Value));
 
             // UP-SUB-0002 signs out after every request, UP-SUB-0001 only when the service stops
             string[] Log = ServiceLog(Since);
@@ -84,8 +68,8 @@ namespace K2Tests
             Thread.Sleep(6000);
             Assert.Equal("0", Outcome("UPM4GO", M4GO)[0]);
             Assert.Equal("0", Outcome("UPNoService", NoService)[0]);
-            Assert.Empty(UPOnLine.Log(Call("DeleteRequest", ("Company", "UPM4GO"), ("Date", M4GO.Date), ("GUID", M4GO.GUID))));
-            Assert.Empty(UPOnLine.Log(Call("DeleteRequest", ("Company", "UPNoService"), ("Date", NoService.Date), ("GUID", NoService.GUID))));
+            Assert.Empty(UPOnLine.Log(UPOnLine.Services("DeleteRequest", ("Company", "UPM4GO"), ("Date", M4GO.Date), ("GUID", M4GO.GUID))));
+            Assert.Empty(UPOnLine.Log(UPOnLine.Services("DeleteRequest", ("Company", "UPNoService"), ("Date", NoService.Date), ("GUID", NoService.GUID))));
         }
 
         [Fact]
@@ -93,19 +77,19 @@ namespace K2Tests
         {
             DateTime Since = DateTime.Now.AddSeconds(-1);
             string Task = "L" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Sql("UPCompany1", "INSERT INTO [UP_Tasks] ([Task], [Login], [Job], [Parameters]) VALUES (@Task, 'upuser', 'JLock', '<P><N>7</N></P>')", ("@Task", Task));
-            XElement Scheduled = Call("ScheduleTask", ("Company", "UPCompany1"), ("Task", Task), ("RunAt", DateTime.Today.AddDays(1)), ("FirstStepAuxParameters", "")).Element("Company").Element("Request");
+            UPOnLine.Sql("INSERT INTO [UP_Tasks] ([Task], [Login], [Job], [Parameters]) VALUES (@Task, 'upuser', 'JLock', '<P><N>7</N></P>')", ("@Task", Task));
+            XElement Scheduled = UPOnLine.Services("ScheduleTask", ("Company", "UPCompany1"), ("Task", Task), ("RunAt", DateTime.Today.AddDays(1)), ("FirstStepAuxParameters", "")).Element("Company").Element("Request");
             var Request = (GUID: Scheduled.Attribute("RequestGUID").Value, Date: (DateTime)Scheduled.Attribute("RequestDate"));
             string Key = Request.GUID + ":" + Request.Date.ToString("s");
             (string, object)[] Lock = { ("@Key", Key) };
-            Sql("UPCompany1", "INSERT INTO [UP_Locks] ([TableName], [LockKey], [Login], [LoginKey]) VALUES ('UP_OnLine_Requests', @Key, 'upuser', 'another')", Lock);
+            UPOnLine.Sql("INSERT INTO [UP_Locks] ([TableName], [LockKey], [Login], [LoginKey]) VALUES ('UP_OnLine_Requests', @Key, 'upuser', 'another')", Lock);
 
             // Due now, but locked by another login
-            Call("RetryRequest", ("Company", "UPCompany1"), ("RequestGUID", Request.GUID), ("RequestDate", Request.Date), ("RunAt", DateTime.Today));
+            UPOnLine.Services("RetryRequest", ("Company", "UPCompany1"), ("RequestGUID", Request.GUID), ("RequestDate", Request.Date), ("RunAt", DateTime.Today));
             Assert.True(Until(() => ServiceLog(Since).Any(e => e.Contains("UP_OnLine_Requests " + Key + " of UPCompany1 is locked by another login."))));
             Assert.Equal("0", Outcome("UPCompany1", Request)[0]);
 
-            Sql("UPCompany1", "DELETE FROM [UP_Locks] WHERE [LockKey] = @Key", Lock);
+            UPOnLine.Sql("DELETE FROM [UP_Locks] WHERE [LockKey] = @Key", Lock);
             Assert.True(Until(() => Outcome("UPCompany1", Request)[0] == "1"));
             Assert.EndsWith("N=7; sum 7", Outcome("UPCompany1", Request)[1]);
         }

@@ -178,29 +178,24 @@ namespace UPService
             {
                 try
                 {
-                    using (SqlConnection Connection = OpenDatabase(Found))
-                    using (SqlCommand Command = new SqlCommand(SQL, Connection) { CommandTimeout = Found.sql.timeout })
+                    if (Row == null)
                     {
-                        for (int i = 0; i < Parameters.Length; i += 2)
-                            Command.Parameters.AddWithValue((string)Parameters[i], Parameters[i + 1] ?? DBNull.Value);
-                        if (Row == null)
-                        {
-                            Count += Command.ExecuteNonQuery();
-                            continue;
-                        }
-                        XmlElement xmlCompany = xmlResponse.CreateElement("Company");
-                        xmlCompany.SetAttribute("name", Found.name);
-                        using (SqlDataReader Reader = Command.ExecuteReader())
-                            for (; Reader.Read(); Count++)
-                            {
-                                XmlElement xmlRow = (XmlElement)xmlCompany.AppendChild(xmlResponse.CreateElement(Row));
-                                for (int f = 0; f < Reader.FieldCount; f++)
-                                    if (!Reader.IsDBNull(f))
-                                        xmlRow.SetAttribute(Reader.GetName(f), Reader.GetValue(f) is DateTime Date ?
-                                            XmlConvert.ToString(Date, XmlDateTimeSerializationMode.Unspecified) : Convert.ToString(Reader.GetValue(f), CultureInfo.InvariantCulture));
-                            }
-                        xmlResponse.DocumentElement.AppendChild(xmlCompany);
+                        Count += UPDatabase.Execute(Found, SQL, null, Parameters);
+                        continue;
                     }
+                    XmlDocument Document = xmlResponse;
+                    XmlElement xmlCompany = Document.CreateElement("Company");
+                    xmlCompany.SetAttribute("name", Found.name);
+                    UPDatabase.Execute(Found, SQL, Reader =>
+                    {
+                        XmlElement xmlRow = (XmlElement)xmlCompany.AppendChild(Document.CreateElement(Row));
+                        for (int f = 0; f < Reader.FieldCount; f++)
+                            if (!Reader.IsDBNull(f))
+                                xmlRow.SetAttribute(Reader.GetName(f), Reader.GetValue(f) is DateTime Date ?
+                                    XmlConvert.ToString(Date, XmlDateTimeSerializationMode.Unspecified) : Convert.ToString(Reader.GetValue(f), CultureInfo.InvariantCulture));
+                        Count++;
+                    }, Parameters);
+                    Document.DocumentElement.AppendChild(xmlCompany);
                 }
                 catch (Exception ex)
                 {
