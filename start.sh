@@ -35,8 +35,15 @@ nginx -p "$PWD/" -c "$PWD/stubs/config-host/nginx.conf" &
 echo $! > .run/config-host.nginx.pid
 wait_for http://127.0.0.1:8081/remote.xml
 
+# Stand-in of the vendor's site (stubs/vendor-site), reached by K2_ServerAPI through https_proxy; its certificate for
+# www.vendor.example is made here and trusted by K2_ServerAPI through SSL_CERT_FILE
+openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=www.vendor.example \
+    -addext subjectAltName=DNS:www.vendor.example -keyout .run/vendor-site.key -out .run/vendor-site.crt 2> /dev/null
+/usr/bin/python3 -u stubs/vendor-site/vendor_site.py 8443 .run/vendor-site.crt .run/vendor-site.key > .run/vendor-site.log 2>&1 &
+echo $! > .run/vendor-site.pid
+
 # K2_ServerAPI
-http_proxy=http://127.0.0.1:8081 dotnet 002_K2ServerAPI/bin/Debug/net10.0/K2_ServerAPI.dll --urls http://127.0.0.1:5080 > .run/K2_ServerAPI.log 2>&1 &
+http_proxy=http://127.0.0.1:8081 https_proxy=http://127.0.0.1:8443 SSL_CERT_FILE="$PWD/.run/vendor-site.crt" dotnet 002_K2ServerAPI/bin/Debug/net10.0/K2_ServerAPI.dll --urls http://127.0.0.1:5080 > .run/K2_ServerAPI.log 2>&1 &
 echo $! > .run/K2_ServerAPI.pid
 wait_for http://127.0.0.1:5080/swagger/index.html
 echo "K2_ServerAPI on http://127.0.0.1:5080"

@@ -29,11 +29,14 @@ namespace K2Tests
                 .Replace("<Database ", "<Database ID=\"" + updated.GetAttribute("company") + "\" ");
             Assert.Equal("True", K2Requests.Post("verifyconfiguration", verify, token).GetAttribute("Verified"));
 
-            // The thanks mail reaches the customer through the SMTP sink
+            // The thanks mail reaches the customer through the SMTP sink, with the EULA from the vendor's site
             string sink = Path.Combine(Api.Root, ".run", "smtp.log");
             for (int i = 0; i < 50 && !File.ReadAllText(sink).Contains(code); i++)
                 Thread.Sleep(200);
-            Assert.Contains(code, File.ReadAllText(sink));
+            string mails = File.ReadAllText(sink);
+            Assert.Contains(code, mails);
+            int start = mails.LastIndexOf("MESSAGE FOLLOWS", mails.IndexOf(code));
+            Assert.Contains("EULA_4DDons-IT.pdf", mails.Substring(start, mails.IndexOf("END MESSAGE", start) - start));
         }
     }
 }
