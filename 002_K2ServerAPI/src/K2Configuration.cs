@@ -18,6 +18,19 @@ namespace K2_ServerAPI
 
         #region Internal methods
 
+        /// <summary>
+        /// Quotes a value as an XPath string literal: in apostrophes, in quotes when it holds an apostrophe,
+        /// or with concat() when it holds both
+        /// </summary>
+        internal static string XPathLiteral(string Value)
+        {
+            if (!Value.Contains('\''))
+                return "'" + Value + "'";
+            if (!Value.Contains('"'))
+                return "\"" + Value + "\"";
+            return "concat('" + Value.Replace("'", "', \"'\", '") + "')";
+        }
+
         internal static DateTime GetNewExpiry(double MinH, double MaxH)
         {
             DateTime d;
@@ -1123,7 +1136,7 @@ namespace K2_ServerAPI
                                 sDNSSuffix = reader.GetString(5);
 
                             bool bCreated = false;
-                            XmlNode xAddress = xCfg.SelectSingleNode("Hosts/Address[@name='" + sHostName + "' and @MAC='" + sMACAddress + "']");
+                            XmlNode xAddress = xCfg.SelectSingleNode("Hosts/Address[@name=" + XPathLiteral(sHostName) + " and @MAC=" + XPathLiteral(sMACAddress) + "]");
                             if (xAddress != null && xAddress.Attributes != null)
                             {
                                 if (xAddress.Attributes["saved"] != null)
@@ -1655,7 +1668,7 @@ namespace K2_ServerAPI
 
                             bool Created = false;
 
-                            XmlNode xCompany = xCfg.SelectSingleNode("Companies/Database[@server='" + DBServer + "' and @company='" + Name + "']");
+                            XmlNode xCompany = xCfg.SelectSingleNode("Companies/Database[@server=" + XPathLiteral(DBServer) + " and @company=" + XPathLiteral(Name) + "]");
                             if (xCompany == null && Type != FillType.OnlyExisting && xCfg.OwnerDocument != null)
                             {
                                 xCompany = xCfg.OwnerDocument.CreateElement("Database");

@@ -82,10 +82,10 @@ namespace K2_ServerAPI
                         {
                             RemoteIP = IPAddress.Loopback;
                         }
-                        else
+                        else if (RemoteIP.IsIPv4MappedToIPv6)
                         {
-                            // Other IPv6 addresses go through MapToIPv4, which takes their last
-                            // four bytes.
+                            // IPv4 addresses mapped to IPv6 go back to IPv4; other IPv6 addresses
+                            // stay as they are.
                             RemoteIP = RemoteIP.MapToIPv4();
                         }
                     }
@@ -107,7 +107,7 @@ namespace K2_ServerAPI
                     {
                         RemoteIP = IPAddress.Loopback;
                     }
-                    else
+                    else if (RemoteIP.IsIPv4MappedToIPv6)
                     {
                         RemoteIP = RemoteIP.MapToIPv4();
                     }

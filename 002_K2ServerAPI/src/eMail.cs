@@ -56,7 +56,12 @@ namespace K2_ServerAPI
         public void ClearAttachments()
         {
             // Attachments stay in the array across sends until this is called, so a later Send
-            // includes them again.
+            // includes them again; here they are released.
+            if (m_SMTPAttachments != null)
+            {
+                foreach (Attachment att in m_SMTPAttachments)
+                    att.Dispose();
+            }
             m_SMTPAttachments = null;
         }
 
@@ -169,9 +174,11 @@ namespace K2_ServerAPI
             {
                 // The download blocks until the response stream is available and runs before the
                 // AIM check, so it happens in either mode.
-                Task<Stream> _stream = new HttpClient().GetStreamAsync(URL);
+                using HttpClient client = new HttpClient();
+                Task<Stream> _stream = client.GetStreamAsync(URL);
                 _stream.ConfigureAwait(false);
                 _stream.Wait();
+                using Stream response = _stream.Result;
                 if (useaim)
                 {
                     if (Logger != null)
@@ -181,9 +188,12 @@ namespace K2_ServerAPI
                 }
                 else
                 {
-                    // The stream stays open inside the attachment until the message is sent. Name
-                    // is used exactly as given, with no extension added.
-                    Attachment att = new Attachment(_stream.Result, Name);
+                    // The content is copied, so that each Send reads it again. Name is used exactly
+                    // as given, with no extension added.
+                    MemoryStream content = new MemoryStream();
+                    response.CopyTo(content);
+                    content.Position = 0;
+                    Attachment att = new Attachment(content, Name);
                     if (att != null)
                     {
                         if (m_SMTPAttachments == null)
@@ -255,7 +265,7 @@ namespace K2_ServerAPI
                 // without logging.
                 if (smtp != null)
                 {
-                    var smtpClient = smtp.NewClient();
+                    using var smtpClient = smtp.NewClient();
                     if (smtpClient != null)
                     {
                         var message = new MailMessage();
@@ -361,9 +371,11 @@ namespace K2_ServerAPI
                         await smtpClient.SendMailAsync(message).ConfigureAwait(false);
                         if (Logger != null)
                         {
-                            // The subject and full body are written to the information log.
-                            Logger.LogInformation(new EventId(264), message.Subject + "\r\n\r\n" + message.Body + "\r\n\r\n{DT}", DateTime.UtcNow.ToLongDateString());
+                            // The subject and full body are written to the information log, as text.
+                            Logger.LogInformation(new EventId(264), "{Subject}\r\n\r\n{Body}\r\n\r\n{DT}", message.Subject, message.Body, DateTime.UtcNow.ToLongDateString());
                         }
+                        // The attachments stay for a later Send, until ClearAttachments.
+                        message.Attachments.Clear();
                         message.Dispose();
                         smtpClient.Dispose();
                         return true;

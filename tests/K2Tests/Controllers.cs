@@ -14,11 +14,15 @@ namespace K2Tests
     /// </summary>
     internal static class Controllers
     {
-        internal static T New<T>(Logged Logger) where T : ControllerBase
+        internal static Settings Settings()
         {
             IConfiguration configuration = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "customsettings.json")).Build();
-            Settings settings = configuration.GetSection("settings").Get<Settings>();
-            T controller = (T)Activator.CreateInstance(typeof(T), Logger, Options.Create(settings));
+            return configuration.GetSection("settings").Get<Settings>();
+        }
+
+        internal static T New<T>(Logged Logger) where T : ControllerBase
+        {
+            T controller = (T)Activator.CreateInstance(typeof(T), Logger, Options.Create(Settings()));
             DefaultHttpContext context = new DefaultHttpContext();
             context.Connection.RemoteIpAddress = IPAddress.Loopback;
             context.Connection.LocalIpAddress = IPAddress.Loopback;

@@ -11,8 +11,6 @@ namespace K2Tests
     /// <summary>
     /// K2_Server's SOAP operations through 001's contracts, against the hosted 003 and the running K2_ServerAPI
     /// </summary>
-    // One at a time: K2_ServerAPI keeps one token an address, and makes it on the first request
-    [Collection("K2Token")]
     public class K2ServerSoapTests
     {
         private static readonly string K2Server = Environment.GetEnvironmentVariable("K2SERVER_URL") ?? "http://127.0.0.1:8080";

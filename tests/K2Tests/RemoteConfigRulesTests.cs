@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Net;
 using System.Reflection;
 using System.Web;
 using System.Xml;
@@ -9,8 +10,6 @@ using Xunit;
 
 namespace K2Tests
 {
-    // One at a time: K2_ServerAPI keeps one token an address, and makes it on the first request
-    [Collection("K2Token")]
     public class RemoteConfigRulesTests
     {
         private static bool GetSerials(string Modules, out List<string> Serials, out string WebSubscription, out bool NFS, string UserInfo = "")
@@ -74,6 +73,28 @@ namespace K2Tests
             Assert.Null(K2Requests.Post("updateconfiguration", K2Requests.Configuration("S-UNKNOWN-" + Guid.NewGuid()), token));
             Assert.Equal("", K2Requests.Post("getconfiguration", K2Requests.Configuration("S-UNKNOWN-" + Guid.NewGuid()), token).GetAttribute("code"));
             Assert.Null(K2Requests.Post("getconfiguration", K2Requests.Configuration(K2Requests.NewSerial()), Guid.NewGuid().ToString()));
+        }
+
+        [Fact]
+        public void ConcurrentTokenRequestsEachGetAToken()
+        {
+            // Each of the server's own addresses is local and gets its own token, all at the same time
+            RemoteConfig[] controllers = Enumerable.Range(0, 2000).Select(i =>
+            {
+                RemoteConfig controller = Controllers.New<RemoteConfig>(new Logged());
+                controller.HttpContext.Connection.RemoteIpAddress = controller.HttpContext.Connection.LocalIpAddress = IPAddress.Parse("10.254." + (i / 200) + "." + (i % 200 + 1));
+                return controller;
+            }).ToArray();
+            Parallel.ForEach(controllers, controller => Assert.NotEqual("", controller.GetToken(null)));
+        }
+
+        [Fact]
+        public void AMailWithBracesInItsBodySendsTwiceWithItsAttachment()
+        {
+            eMail mail = Controllers.Settings().email;
+            mail.AddAttachment("<Configuration/>", "Cfg", null);
+            Assert.True(mail.Send("ada@customer.example", "", "", "Configuration", "{\"code\": 1}", new Logged()).Result);
+            Assert.True(mail.Send("ada@customer.example", "", "", "Configuration", "{\"code\": 1}", new Logged()).Result);
         }
 
         [Fact]

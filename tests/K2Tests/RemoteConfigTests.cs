@@ -2,15 +2,13 @@ using Xunit;
 
 namespace K2Tests
 {
-    // One at a time: K2_ServerAPI keeps one token an address, and makes it on the first request
-    [Collection("K2Token")]
     public class RemoteConfigTests
     {
         [Fact]
         public void UpdateRegistersTheConfigurationThatGetAndVerifyAnswer()
         {
             string serial = K2Requests.NewSerial();
-            string request = K2Requests.Configuration(serial);
+            string request = K2Requests.Configuration(serial).Replace("Company0", "D'Amico");
             string token = K2Requests.Token();
 
             System.Xml.XmlElement updated = K2Requests.Post("updateconfiguration", request, token);
@@ -22,7 +20,10 @@ namespace K2Tests
             Assert.Equal(updated.GetAttribute("company"), K2Requests.Scalar("SELECT [CompanyGUID] FROM [EB_ConfigurationsCompanies] WHERE [ConfigurationGUID]=@p0 AND [DBName]='DB0'", code));
             Assert.Equal("ada@customer.example", K2Requests.Scalar("SELECT [Value] FROM [EB_ConfigurationsInformations] WHERE [ConfigurationGUID]=@p0 AND [Name]='EMAIL'", code));
 
-            Assert.Equal(code, K2Requests.Post("getconfiguration", request, token).GetAttribute("code"));
+            // The registered company comes back, whatever the company the request names
+            System.Xml.XmlElement got = K2Requests.Post("getconfiguration", K2Requests.Configuration(serial), token);
+            Assert.Equal(code, got.GetAttribute("code"));
+            Assert.NotNull(got.SelectSingleNode("Companies/Database[@company=\"D'Amico\"]"));
 
             // The client verifies its configuration by the code, host and company identifiers it received
             string verify = request.Replace("<Configuration>", "<Configuration ID=\"" + code + "\">").Replace("<Address ", "<Address ID=\"" + updated.GetAttribute("host") + "\" ")
@@ -30,13 +31,30 @@ namespace K2Tests
             Assert.Equal("True", K2Requests.Post("verifyconfiguration", verify, token).GetAttribute("Verified"));
 
             // The thanks mail reaches the customer through the SMTP sink, with the EULA from the vendor's site
+            Assert.Contains("name=EULA_4DDons-IT.pdf", Mail(code));
+        }
+
+        [Fact]
+        public void ConcurrentUpdatesEachMailTheirOwnEULA()
+        {
+            string token = K2Requests.Token();
+            string[] codes = Enumerable.Range(0, 8).AsParallel().WithDegreeOfParallelism(8).Select(i => K2Requests.Post("updateconfiguration", K2Requests.Configuration(K2Requests.NewSerial()), token).GetAttribute("code")).ToArray();
+            foreach (string code in codes)
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(Mail(code), "name=EULA_4DDons-IT.pdf"));
+        }
+
+        /// <summary>
+        /// The mail that the SMTP sink received with the configuration code
+        /// </summary>
+        private static string Mail(string Code)
+        {
             string sink = Path.Combine(Api.Root, ".run", "smtp.log");
-            for (int i = 0; i < 50 && !File.ReadAllText(sink).Contains(code); i++)
+            for (int i = 0; i < 50 && !File.ReadAllText(sink).Contains(Code); i++)
                 Thread.Sleep(200);
             string mails = File.ReadAllText(sink);
-            Assert.Contains(code, mails);
-            int start = mails.LastIndexOf("MESSAGE FOLLOWS", mails.IndexOf(code));
-            Assert.Contains("EULA_4DDons-IT.pdf", mails.Substring(start, mails.IndexOf("END MESSAGE", start) - start));
+            Assert.Contains(Code, mails);
+            int start = mails.LastIndexOf("MESSAGE FOLLOWS", mails.IndexOf(Code));
+            return mails.Substring(start, mails.IndexOf("END MESSAGE", start) - start);
         }
     }
 }

@@ -49,6 +49,12 @@ namespace K2Tests
             Assert.False(request.IsAllowedFrom(ref address, null));
             address = "not an address";
             Assert.False(request.IsAllowedFrom(ref address, null));
+
+            // An IPv4 address mapped to IPv6 follows its IPv4 rule; a native IPv6 address is denied
+            address = "::ffff:10.9.7.7";
+            Assert.True(request.IsAllowedFrom(ref address, null));
+            address = "2001:db8::a09:707";
+            Assert.False(request.IsAllowedFrom(ref address, null));
         }
 
         [Fact]

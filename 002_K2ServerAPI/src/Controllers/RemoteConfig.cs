@@ -54,34 +54,38 @@ namespace K2_ServerAPI.Controllers
             {
                 if (!String.IsNullOrWhiteSpace(Address))
                 {
-                    ArrayList removeTokens1 = new ArrayList();
-
-                    // We iterate the tokens cache collection, registering the ones that have expired
-                    foreach (string tryToken in m_cacheTokens.Keys)
+                    // The cache is shared by all requests, so one request at a time reads or changes it
+                    lock (m_cacheTokens)
                     {
-                        K2Token? candidateToken = (K2Token?)m_cacheTokens[tryToken];
-                        if ((candidateToken != null) && (candidateToken.Expiry < DateTime.Now))
+                        ArrayList removeTokens1 = new ArrayList();
+
+                        // We iterate the tokens cache collection, registering the ones that have expired
+                        foreach (string tryToken in m_cacheTokens.Keys)
                         {
-                            removeTokens1.Add(tryToken);
+                            K2Token? candidateToken = (K2Token?)m_cacheTokens[tryToken];
+                            if ((candidateToken != null) && (candidateToken.Expiry < DateTime.Now))
+                            {
+                                removeTokens1.Add(tryToken);
+                            }
                         }
-                    }
 
-                    // We remove the expired tokens
-                    foreach (string delToken in removeTokens1)
-                    {
-                        m_cacheTokens.Remove(delToken);
-                    }
+                        // We remove the expired tokens
+                        foreach (string delToken in removeTokens1)
+                        {
+                            m_cacheTokens.Remove(delToken);
+                        }
 
-                    // We search a token associated to the identifier Remote_Address
-                    K2Token? fndToken = (K2Token?)m_cacheTokens[Address];
-                    if (fndToken == null)
-                    {   // If we didn't find any token associated to this address, we create it recording it,
-                        // in both cases, we return token string value contained on the associated object
-                        fndToken = new K2Token();
-                        m_cacheTokens.Add(Address, fndToken);
-                    }
+                        // We search a token associated to the identifier Remote_Address
+                        K2Token? fndToken = (K2Token?)m_cacheTokens[Address];
+                        if (fndToken == null)
+                        {   // If we didn't find any token associated to this address, we create it recording it,
+                            // in both cases, we return token string value contained on the associated object
+                            fndToken = new K2Token();
+                            m_cacheTokens.Add(Address, fndToken);
+                        }
 
-                    jsonToken = fndToken.Token;
+                        jsonToken = fndToken.Token;
+                    }
                 }
             }
 
@@ -113,7 +117,7 @@ namespace K2_ServerAPI.Controllers
 
                         if ((xmlOwner != null) && (xmlAttributes != null) && (m_Settings.sql != null))
                         {
-                            SqlConnection? databaseConnection = m_Settings.sql.NewSQLConnection();
+                            using SqlConnection? databaseConnection = m_Settings.sql.NewSQLConnection();
                             if (databaseConnection != null)
                             {   // We open the SQL database connection
                                 databaseConnection.Open();
@@ -330,7 +334,7 @@ namespace K2_ServerAPI.Controllers
                         XmlDocument? xmlOwner = xmlRequest.OwnerDocument;
                         XmlAttributeCollection? xmlAttributes = xmlRequest.Attributes;
 
-                        SqlConnection? databaseConnection = m_Settings.sql.NewSQLConnection();
+                        using SqlConnection? databaseConnection = m_Settings.sql.NewSQLConnection();
                         if ((xmlOwner != null) && (xmlAttributes != null) && (databaseConnection != null))
                         {   // We open the SQL database connection
                             databaseConnection.Open();
@@ -743,29 +747,33 @@ namespace K2_ServerAPI.Controllers
                                                         strBody.AppendLine();
                                                         strBody.AppendLine(K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_Disclaim"));
 
-                                                        m_Settings.email.ClearAttachments();
-                                                        if (isAddOns)
+                                                        // The mail settings are shared by all requests, so one mail at a time is put together and sent
+                                                        lock (m_Settings.email)
                                                         {
-                                                            m_Settings.email.AddAttachmentFromURL("https://www.vendor.example/AddOns/EULA_AddOns-IT.pdf", "EULA_AddOns-IT.pdf", m_Logger);
-                                                        }
-                                                        else
-                                                        {
-                                                            m_Settings.email.AddAttachmentFromURL("https://www.vendor.example/4DDons/EULA_4DDons-IT.pdf", "EULA_4DDons-IT.pdf", m_Logger);
-                                                        }
-                                                        if (cfgXmlRequest)
-                                                        {	// We attach the received request to email
-                                                            string strFileName = "Cfg" + DateTime.Now.ToString("s", DateTimeFormatInfo.InvariantInfo).Replace("-", "").Replace(":", "");
-                                                            if (cfgXmlEncrypted)
-                                                            {	// We send the decoded request
-                                                                m_Settings.email.AddAttachment(xmlRequest!, strFileName, m_Logger);
+                                                            m_Settings.email.ClearAttachments();
+                                                            if (isAddOns)
+                                                            {
+                                                                m_Settings.email.AddAttachmentFromURL("https://www.vendor.example/AddOns/EULA_AddOns-IT.pdf", "EULA_AddOns-IT.pdf", m_Logger);
                                                             }
                                                             else
-                                                            {	// We send the encoded request
-                                                                strFileName = "Enc" + strFileName + "-" + Token + ".dat";
-                                                                m_Settings.email.AddAttachment(EncryptNode(Address, xmlRequest!, Token, ref m_cacheTokens), strFileName, m_Logger);
+                                                            {
+                                                                m_Settings.email.AddAttachmentFromURL("https://www.vendor.example/4DDons/EULA_4DDons-IT.pdf", "EULA_4DDons-IT.pdf", m_Logger);
                                                             }
+                                                            if (cfgXmlRequest)
+                                                            {	// We attach the received request to email
+                                                                string strFileName = "Cfg" + DateTime.Now.ToString("s", DateTimeFormatInfo.InvariantInfo).Replace("-", "").Replace(":", "");
+                                                                if (cfgXmlEncrypted)
+                                                                {	// We send the decoded request
+                                                                    m_Settings.email.AddAttachment(xmlRequest!, strFileName, m_Logger);
+                                                                }
+                                                                else
+                                                                {	// We send the encoded request
+                                                                    strFileName = "Enc" + strFileName + "-" + Token + ".dat";
+                                                                    m_Settings.email.AddAttachment(EncryptNode(Address, xmlRequest!, Token, ref m_cacheTokens), strFileName, m_Logger);
+                                                                }
+                                                            }
+                                                            m_Settings.email.Send((cfgThanks ? cfgMailTo : ""), (cfgNfsMail ? cfgNfsMailTo : ""), "", strSubject.ToString(), strBody.ToString(), m_Logger).Wait();
                                                         }
-                                                        m_Settings.email.Send((cfgThanks ? cfgMailTo : ""), (cfgNfsMail ? cfgNfsMailTo : ""), "", strSubject.ToString(), strBody.ToString(), m_Logger).ConfigureAwait(false);
                                                     }
                                                 }
                                             }
@@ -852,7 +860,7 @@ namespace K2_ServerAPI.Controllers
                                 if (((notCached != null) && (notCached.Count > 0)) ||
                                     !string.IsNullOrWhiteSpace(webSubscription))
                                 {
-                                    SqlConnection? databaseConnection = m_Settings.sql.NewSQLConnection();
+                                    using SqlConnection? databaseConnection = m_Settings.sql.NewSQLConnection();
                                     if (databaseConnection != null)
                                     {   // We open the SQL database connection
                                         databaseConnection.Open();
@@ -1143,22 +1151,26 @@ namespace K2_ServerAPI.Controllers
                                                     }
                                                     strBody.AppendLine();
                                                     strBody.AppendLine(K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_Sincerely"));
-                                                    m_Settings.email.ClearAttachments();
-                                                    if (cfgXmlRequest)
-                                                    {	// We attach the received request to email
-                                                        string strFileName = "Cfg" + DateTime.Now.ToString("s", DateTimeFormatInfo.InvariantInfo).Replace("-", "").Replace(":", "");
-                                                        if (cfgXmlEncrypted)
-                                                        {	// We send the decoded request
-                                                            m_Settings.email.AddAttachment(xmlRequest, strFileName, m_Logger);
+                                                    // The mail settings are shared by all requests, so one mail at a time is put together and sent
+                                                    lock (m_Settings.email)
+                                                    {
+                                                        m_Settings.email.ClearAttachments();
+                                                        if (cfgXmlRequest)
+                                                        {	// We attach the received request to email
+                                                            string strFileName = "Cfg" + DateTime.Now.ToString("s", DateTimeFormatInfo.InvariantInfo).Replace("-", "").Replace(":", "");
+                                                            if (cfgXmlEncrypted)
+                                                            {	// We send the decoded request
+                                                                m_Settings.email.AddAttachment(xmlRequest, strFileName, m_Logger);
+                                                            }
+                                                            else
+                                                            {	// We send the encoded request
+                                                                strFileName = "Enc" + strFileName + "-" + Token + ".dat";
+                                                                m_Settings.email.AddAttachment(EncryptNode(Address, xmlRequest, Token, ref m_cacheTokens), strFileName, m_Logger);
+                                                            }
                                                         }
-                                                        else
-                                                        {	// We send the encoded request
-                                                            strFileName = "Enc" + strFileName + "-" + Token + ".dat";
-                                                            m_Settings.email.AddAttachment(EncryptNode(Address, xmlRequest, Token, ref m_cacheTokens), strFileName, m_Logger);
-                                                        }
-                                                    }
 
-                                                    m_Settings.email.Send((cfgThanks ? cfgMailTo : ""), (cfgNfsMail ? cfgNfsMailTo : ""), "", strSubject.ToString(), strBody.ToString(), m_Logger).ConfigureAwait(false);
+                                                        m_Settings.email.Send((cfgThanks ? cfgMailTo : ""), (cfgNfsMail ? cfgNfsMailTo : ""), "", strSubject.ToString(), strBody.ToString(), m_Logger).Wait();
+                                                    }
                                                 }
                                             }
                                         }
@@ -1184,12 +1196,15 @@ namespace K2_ServerAPI.Controllers
             if (!String.IsNullOrWhiteSpace(Request) && !String.IsNullOrWhiteSpace(Token) &&
                 !String.IsNullOrWhiteSpace(Address) && (cacheTokens != null))
             {
-                K2Token? foundToken = (K2Token?)cacheTokens[Address];
+                K2Token? foundToken;
+                lock (cacheTokens)
+                    foundToken = (K2Token?)cacheTokens[Address];
                 if (foundToken != null)
                 {
                     if (foundToken.Expiry < DateTime.Now)
                     {   // The found token is expired, we remove from cache
-                        cacheTokens.Remove(Address);
+                        lock (cacheTokens)
+                            cacheTokens.Remove(Address);
                     }
                     else
                     {   // We verify the identity of the tokens and if identical, continue
@@ -1219,12 +1234,15 @@ namespace K2_ServerAPI.Controllers
             if (!String.IsNullOrWhiteSpace(Node.OuterXml) && !String.IsNullOrWhiteSpace(Token) &&
                 !String.IsNullOrWhiteSpace(Address))
             {
-                K2Token? foundToken = (K2Token?)cacheTokens[Address];
+                K2Token? foundToken;
+                lock (cacheTokens)
+                    foundToken = (K2Token?)cacheTokens[Address];
                 if (foundToken != null)
                 {
                     if (foundToken.Expiry < DateTime.Now)
                     {   // The found token is expired, we remove from cache
-                        cacheTokens.Remove(Address);
+                        lock (cacheTokens)
+                            cacheTokens.Remove(Address);
                     }
                     else
                     {   // We verify the identity of the tokens and if identical, continue
