@@ -136,6 +136,9 @@ namespace K2_ServerAPI
                     if (string.IsNullOrWhiteSpace(idConfiguration) &&
                         tmpNFS == bNFS)
                     {
+                        // Serials without configuration join the one already found for the others, in either row order
+                        if (!string.IsNullOrWhiteSpace(sConfigurationCode))
+                            continue;
                         bNewConfig = true;
                         MaxHosts = 1;
                         if (bNFS)
