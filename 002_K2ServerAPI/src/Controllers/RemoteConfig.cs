@@ -57,7 +57,7 @@ namespace K2_ServerAPI.Controllers
                     // The cache is shared by all requests, so one request at a time reads or changes it
                     lock (m_cacheTokens)
                     {
-                        ArrayList removeTokens1 = new ArrayList();
+                        ArrayList removeTokens = new ArrayList();
 
                         // We iterate the tokens cache collection, registering the ones that have expired
                         foreach (string tryToken in m_cacheTokens.Keys)
@@ -65,12 +65,12 @@ namespace K2_ServerAPI.Controllers
                             K2Token? candidateToken = (K2Token?)m_cacheTokens[tryToken];
                             if ((candidateToken != null) && (candidateToken.Expiry < DateTime.Now))
                             {
-                                removeTokens1.Add(tryToken);
+                                removeTokens.Add(tryToken);
                             }
                         }
 
                         // We remove the expired tokens
-                        foreach (string delToken in removeTokens1)
+                        foreach (string delToken in removeTokens)
                         {
                             m_cacheTokens.Remove(delToken);
                         }
@@ -135,19 +135,19 @@ namespace K2_ServerAPI.Controllers
                                 XmlNodeList? xmlCompanyDatabases = xmlRequest.SelectNodes("Companies/Database");
 
                                 bool isNFS = false;
-                                List<string>? notCached = null;
+                                List<string>? serials = null;
                                 string webInstance = string.Empty;
                                 string webSubscription = string.Empty;
 
                                 if ((xmlUserInfo != null) && (xmlUserInfo.Count > 0) &&
                                     (xmlHostAddresses != null) && (xmlHostAddresses.Count > 0) &&
                                     (xmlCompanyDatabases != null) && (xmlCompanyDatabases.Count > 0) &&
-                                    K2Configuration.GetSerials(ref xmlRequest!, out notCached, out webInstance, out webSubscription, out isNFS))
+                                    K2Configuration.GetSerials(ref xmlRequest!, out serials, out webInstance, out webSubscription, out isNFS))
                                 {
-                                    if (((notCached != null) && (notCached.Count > 0)) ||
+                                    if (((serials != null) && (serials.Count > 0)) ||
                                         !String.IsNullOrWhiteSpace(webSubscription))
                                     {  // Wether some valid serial(s) were detected
-                                        bool reqPing = false;
+                                        bool customerInfoChanged = false;
                                         
                                         if (!String.IsNullOrWhiteSpace(webSubscription))
                                         {   // We get the configuration code from web service subscription
@@ -164,11 +164,11 @@ namespace K2_ServerAPI.Controllers
                                                     databaseConnection,
                                                     m_Logger);
                                         }
-                                        else if (notCached != null)
+                                        else if (serials != null)
                                         {   // We get the configuration code from serial number
                                             // eventually creating a new configuration if not already found some one
                                             strConfigurationCode = K2Configuration.GetConfigurationCodeFromSerials(
-                                                    notCached,
+                                                    serials,
                                                     isNFS,
                                                     out isNew,
                                                     out maxHosts,
@@ -188,7 +188,7 @@ namespace K2_ServerAPI.Controllers
                                                 ref xmlRequest!,
                                                 databaseConnection,
                                                 m_Logger,
-                                                out reqPing,
+                                                out customerInfoChanged,
                                                 null,
                                                 true);
 
@@ -196,7 +196,7 @@ namespace K2_ServerAPI.Controllers
                                             {   // If we don't have to create the configuration
                                                 if (!String.IsNullOrWhiteSpace(webSubscription))
                                                 {   // We fill the web fragments
-                                                    K2Configuration.FillWebFragments(strConfigurationCode, ref xmlRequest!, out notCached, databaseConnection, m_Logger);
+                                                    K2Configuration.FillWebFragments(strConfigurationCode, ref xmlRequest!, out serials, databaseConnection, m_Logger);
                                                 }
 
                                                 // Filling the configuration action elements
@@ -235,9 +235,9 @@ namespace K2_ServerAPI.Controllers
 
                                 if (isNFS)
                                 {
-                                    XmlAttribute attrIncomplete = xmlOwner.CreateAttribute("NFS");
-                                    attrIncomplete.Value = Boolean.TrueString;
-                                    xmlAttributes.Append(attrIncomplete);
+                                    XmlAttribute attrNFS = xmlOwner.CreateAttribute("NFS");
+                                    attrNFS.Value = Boolean.TrueString;
+                                    xmlAttributes.Append(attrNFS);
                                 }
 
                                 if (isNew)
@@ -347,23 +347,23 @@ namespace K2_ServerAPI.Controllers
                             XmlNodeList? xmlCompanyDatabases = xmlRequest.SelectNodes("Companies/Database");
 
                             bool isNFS = false;
-                            List<string>? notCached = null;
+                            List<string>? serials = null;
                             string webInstance = string.Empty;
                             string webSubscription = string.Empty;
 
                             if ((xmlUserInfo != null) && (xmlUserInfo.Count > 0) &&
                                 (xmlHostAddresses != null) && (xmlHostAddresses.Count > 0) &&
                                 (xmlCompanyDatabases != null) && (xmlCompanyDatabases.Count > 0) &&
-                                K2Configuration.GetSerials(ref xmlRequest!, out notCached, out webInstance, out webSubscription, out isNFS))
+                                K2Configuration.GetSerials(ref xmlRequest!, out serials, out webInstance, out webSubscription, out isNFS))
                             {
-                                if (((notCached != null) && (notCached.Count > 0)) ||
+                                if (((serials != null) && (serials.Count > 0)) ||
                                     !string.IsNullOrWhiteSpace(webSubscription))
                                 {  // Wether some valid serial(s) were detected
                                     short maxHosts = 0;
                                     short maxCompanies = 0;
                                     short maxUsers = 0;
                                     bool isNew = false;
-                                    bool reqPing = false;
+                                    bool customerInfoChanged = false;
                                     bool isDisabled = false;
                                     string strDisabling = string.Empty;
                                     string strConfigurationCode = string.Empty;
@@ -383,11 +383,11 @@ namespace K2_ServerAPI.Controllers
                                                 databaseConnection,
                                                 m_Logger);
                                     }
-                                    else if (notCached != null)
+                                    else if (serials != null)
                                     {   // We get the configuration code from serial number
                                         // eventually creating a new configuration if not already found some one
                                         strConfigurationCode = K2Configuration.GetConfigurationCodeFromSerials(
-                                                notCached,
+                                                serials,
                                                 isNFS,
                                                 out isNew,
                                                 out maxHosts,
@@ -441,13 +441,13 @@ namespace K2_ServerAPI.Controllers
                                                     ref xmlRequest!,
                                                     databaseConnection,
                                                     m_Logger,
-                                                    out reqPing,
+                                                    out customerInfoChanged,
                                                     null,
                                                     false);
 
                                                 if (!string.IsNullOrWhiteSpace(webSubscription))
                                                 {   // We fill the web fragments
-                                                    K2Configuration.FillWebFragments(strConfigurationCode, ref xmlRequest!, out notCached, databaseConnection, m_Logger);
+                                                    K2Configuration.FillWebFragments(strConfigurationCode, ref xmlRequest!, out serials, databaseConnection, m_Logger);
                                                 }
 
                                                 // Filling the action elements
@@ -552,11 +552,11 @@ namespace K2_ServerAPI.Controllers
                                             {
                                                 if (!string.IsNullOrWhiteSpace(webSubscription))
                                                 {
-                                                    isUpdated = K2Configuration.PingWebFragments(strConfigurationCode, newExpiry, notCached!, databaseConnection, m_Logger);
+                                                    isUpdated = K2Configuration.PingWebFragments(strConfigurationCode, newExpiry, serials!, databaseConnection, m_Logger);
                                                 }
                                                 else
                                                 {
-                                                    K2Configuration.UpdateSerials(strConfigurationCode, newExpiry, notCached!, databaseConnection, m_Logger);
+                                                    K2Configuration.UpdateSerials(strConfigurationCode, newExpiry, serials!, databaseConnection, m_Logger);
                                                 }
                                             }
 
@@ -644,65 +644,65 @@ namespace K2_ServerAPI.Controllers
                                                         databaseConnection,
                                                         m_Logger,
                                                         out string cfgName,
-                                                        out string cfgNfsName,
+                                                        out string cfgCompany,
                                                         out string cfgMailTo,
-                                                        out string cfgNfsMailTo,
-                                                        out bool cfgThanks,
+                                                        out string cfgDealerMailTo,
+                                                        out bool cfgMail,
                                                         out bool cfgXmlRequest,
-                                                        out bool cfgXmlEncrypted,
-                                                        out bool cfgNfsMail,
-                                                        out bool cfgPrivacy1,
-                                                        out bool cfgPrivacy2,
+                                                        out bool cfgXmlDecrypt,
+                                                        out bool cfgDealerMail,
+                                                        out bool cfgPrivacyRequired,
+                                                        out bool cfgPrivacyOptional,
                                                         out bool isAddOns);
 
-                                                    if (cfgThanks || cfgNfsMail)
+                                                    if (cfgMail || cfgDealerMail)
                                                     {   // We send the email to the client
                                                         StringBuilder strSubject = new StringBuilder(200);
-                                                        string? strCustomer = null;
+                                                        string? strFormat = null;
 
                                                         if (isNFS)
                                                         {	// CONFIGURATION UPDATED FOR NFS
-                                                            strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("msUPDATENFS");
+                                                            strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("msUPDATENFS");
                                                         }
                                                         else
                                                         {	// CONFIGURATION UPDATED FOR NORMAL GROUP
-                                                            strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("msUPDATECONFIGURATION");
+                                                            strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("msUPDATECONFIGURATION");
                                                         }
 
                                                         // We format the subject with the product and the configuration code
-                                                        if (!string.IsNullOrWhiteSpace(strCustomer))
+                                                        if (!string.IsNullOrWhiteSpace(strFormat))
                                                         {
-                                                            strSubject.AppendFormat(strCustomer, (isAddOns ? "AddOns" : "4DDons"), strConfigurationCode);
+                                                            strSubject.AppendFormat(strFormat, (isAddOns ? "AddOns" : "4DDons"), strConfigurationCode);
                                                         }
 
                                                         StringBuilder strBody = new StringBuilder(200);
-                                                        strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_Dear");
-                                                        if (!string.IsNullOrWhiteSpace(strCustomer))
+                                                        strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_Dear");
+                                                        if (!string.IsNullOrWhiteSpace(strFormat))
                                                         {
-                                                            strBody.AppendFormat(strCustomer, (String.IsNullOrWhiteSpace(cfgNfsName) ? cfgName : cfgNfsName));
+                                                            strBody.AppendFormat(strFormat, (String.IsNullOrWhiteSpace(cfgCompany) ? cfgName : cfgCompany));
                                                         }
                                                         strBody.AppendLine();
 
                                                         if (isNFS)
                                                         {	// CONFIGURATION UPDATED FOR NFS
-                                                            strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("moUPDATENFS");
+                                                            strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("moUPDATENFS");
                                                         }
                                                         else
                                                         {	// CONFIGURATION UPDATED FOR NORMAL GROUP
-                                                            strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("moUPDATECONFIGURATION");
+                                                            strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("moUPDATECONFIGURATION");
                                                         }
 
                                                         // We format the message with the product
-                                                        if (!string.IsNullOrWhiteSpace(strCustomer))
+                                                        if (!string.IsNullOrWhiteSpace(strFormat))
                                                         {
-                                                            strBody.AppendFormat(strCustomer, (isAddOns ? "AddOns" : "4DDons"));
+                                                            strBody.AppendFormat(strFormat, (isAddOns ? "AddOns" : "4DDons"));
                                                         }
                                                         strBody.AppendLine();
                                                         strBody.AppendLine(K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_EULA"));
 
                                                         if (cfgXmlRequest)
                                                         {	// We attach the received request to email
-                                                            if (cfgXmlEncrypted)
+                                                            if (cfgXmlDecrypt)
                                                             {	// We send the decoded request
                                                                 strBody.AppendLine(K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_XmlDecrypt"));
                                                             }
@@ -714,31 +714,31 @@ namespace K2_ServerAPI.Controllers
                                                         strBody.AppendLine();
                                                         strBody.AppendLine(K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_Privacy"));
                                                         strBody.AppendLine("1. '" + K2_ServerAPI.Properties.Resources.ResourceManager.GetString("PrivacyRequiredStatement") + "'");
-                                                        if (cfgPrivacy1)
+                                                        if (cfgPrivacyRequired)
                                                         {   // Required Privacy
-                                                            strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_PrivacyOK")!;
+                                                            strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_PrivacyOK")!;
                                                         }
                                                         else
                                                         {   // Required Privacy
-                                                            strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_PrivacyKO")!;
+                                                            strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_PrivacyKO")!;
                                                         }
-                                                        if (!string.IsNullOrWhiteSpace(strCustomer))
+                                                        if (!string.IsNullOrWhiteSpace(strFormat))
                                                         {
-                                                            strBody.AppendFormat(strCustomer, "1");
+                                                            strBody.AppendFormat(strFormat, "1");
                                                         }
                                                         strBody.AppendLine();
                                                         strBody.AppendLine("2. '" + K2_ServerAPI.Properties.Resources.ResourceManager.GetString("PrivacyOptionalStatement") + "'");
-                                                        if (cfgPrivacy2)
+                                                        if (cfgPrivacyOptional)
                                                         {   // Optional Privacy
-                                                            strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_PrivacyOK")!;
+                                                            strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_PrivacyOK")!;
                                                         }
                                                         else
                                                         {   // Optional Privacy
-                                                            strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_PrivacyKO")!;
+                                                            strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_PrivacyKO")!;
                                                         }
-                                                        if (!string.IsNullOrWhiteSpace(strCustomer))
+                                                        if (!string.IsNullOrWhiteSpace(strFormat))
                                                         {
-                                                            strBody.AppendFormat(strCustomer, "2");
+                                                            strBody.AppendFormat(strFormat, "2");
                                                         }
                                                         strBody.AppendLine();
                                                         strBody.AppendLine();
@@ -762,7 +762,7 @@ namespace K2_ServerAPI.Controllers
                                                             if (cfgXmlRequest)
                                                             {	// We attach the received request to email
                                                                 string strFileName = "Cfg" + DateTime.Now.ToString("s", DateTimeFormatInfo.InvariantInfo).Replace("-", "").Replace(":", "");
-                                                                if (cfgXmlEncrypted)
+                                                                if (cfgXmlDecrypt)
                                                                 {	// We send the decoded request
                                                                     m_Settings.email.AddAttachment(xmlRequest!, strFileName, m_Logger);
                                                                 }
@@ -772,7 +772,7 @@ namespace K2_ServerAPI.Controllers
                                                                     m_Settings.email.AddAttachment(EncryptNode(Address, xmlRequest!, Token, ref m_cacheTokens), strFileName, m_Logger);
                                                                 }
                                                             }
-                                                            m_Settings.email.Send((cfgThanks ? cfgMailTo : ""), (cfgNfsMail ? cfgNfsMailTo : ""), "", strSubject.ToString(), strBody.ToString(), m_Logger).Wait();
+                                                            m_Settings.email.Send((cfgMail ? cfgMailTo : ""), (cfgDealerMail ? cfgDealerMailTo : ""), "", strSubject.ToString(), strBody.ToString(), m_Logger).Wait();
                                                         }
                                                     }
                                                 }
@@ -848,16 +848,16 @@ namespace K2_ServerAPI.Controllers
                             XmlNodeList? xmlCompanyDatabases = xmlRequest.SelectNodes("Companies/Database");
 
                             bool isNFS = false;
-                            List<string>? notCached = null;
+                            List<string>? serials = null;
                             string webInstance = string.Empty;
                             string webSubscription = string.Empty;
 
                             if ((xmlUserInfo != null) && (xmlUserInfo.Count > 0) &&
                                 (xmlHostAddresses != null) && (xmlHostAddresses.Count > 0) &&
                                 (xmlCompanyDatabases != null) && (xmlCompanyDatabases.Count > 0) &&
-                                K2Configuration.GetSerials(ref xmlRequest, out notCached, out webInstance, out webSubscription, out isNFS))
+                                K2Configuration.GetSerials(ref xmlRequest, out serials, out webInstance, out webSubscription, out isNFS))
                             {
-                                if (((notCached != null) && (notCached.Count > 0)) ||
+                                if (((serials != null) && (serials.Count > 0)) ||
                                     !string.IsNullOrWhiteSpace(webSubscription))
                                 {
                                     using SqlConnection? databaseConnection = m_Settings.sql.NewSQLConnection();
@@ -888,11 +888,11 @@ namespace K2_ServerAPI.Controllers
                                                     databaseConnection,
                                                     m_Logger);
                                         }
-                                        else if (notCached != null)
+                                        else if (serials != null)
                                         {   // We get the configuration code from serial number
                                             // eventually creating a new configuration if not already found some one
                                             strConfigurationCode = K2Configuration.GetConfigurationCodeFromSerials(
-                                                    notCached,
+                                                    serials,
                                                     isNFS,
                                                     out isNew,
                                                     out maxHosts,
@@ -912,7 +912,7 @@ namespace K2_ServerAPI.Controllers
                                                 ref xmlRequest,
                                                 databaseConnection,
                                                 m_Logger,
-                                                out bool reqPing,
+                                                out bool customerInfoChanged,
                                                 new StringCollection() { "COMPANY", "FISCALCODE", "VATNUMBER", "COUNTRY" },
                                                 false);
 
@@ -929,7 +929,7 @@ namespace K2_ServerAPI.Controllers
                                             DateTime newExpiry = DateTime.Now;
                                             newExpiry = newExpiry.AddMilliseconds(-newExpiry.Millisecond);
 
-                                            if ((!reqPing) && (!isDisabled) && (xmlHostAddresses != null) && ((xmlHostAddresses.Count <= maxHosts) || (maxHosts < 0)) &&
+                                            if ((!customerInfoChanged) && (!isDisabled) && (xmlHostAddresses != null) && ((xmlHostAddresses.Count <= maxHosts) || (maxHosts < 0)) &&
 											    (xmlCompanyDatabases != null) && ((xmlCompanyDatabases.Count <= maxCompanies) || (maxCompanies < 0)))
                                             {	// We ping the server updating the TBModified and TBModifiedID field
                                                 string strUpdateStatement = "UPDATE [EB_Configurations] SET [TBModified]='" + newExpiry.ToString("s", DateTimeFormatInfo.InvariantInfo) + "', [TBModifiedID]=-1, [PingService]=@PingService WHERE [ConfigurationGUID]=@ConfigurationGUID";
@@ -952,11 +952,11 @@ namespace K2_ServerAPI.Controllers
 
                                                 if (!string.IsNullOrWhiteSpace(webSubscription))
                                                 {   // We ping the web subscribed fragments
-                                                    isUpdated &= K2Configuration.PingWebFragments(strConfigurationCode, newExpiry, notCached!, databaseConnection, m_Logger);
+                                                    isUpdated &= K2Configuration.PingWebFragments(strConfigurationCode, newExpiry, serials!, databaseConnection, m_Logger);
                                                 }
                                                 else
                                                 {   // We ping the serial fragments
-                                                    isUpdated &= K2Configuration.PingSerials(strConfigurationCode, newExpiry, notCached!, databaseConnection, m_Logger);
+                                                    isUpdated &= K2Configuration.PingSerials(strConfigurationCode, newExpiry, serials!, databaseConnection, m_Logger);
                                                 }
 
                                                 // We enable and update user info
@@ -972,13 +972,13 @@ namespace K2_ServerAPI.Controllers
                                                 // We verify the host addresses
                                                 if (isUpdated)
                                                 {
-                                                    string idMultiple = K2Configuration.VerifyHostAddresses(strConfigurationCode, newExpiry, xmlHostAddresses, databaseConnection, m_Logger);
-                                                    if (idMultiple == null || idMultiple != string.Empty)
+                                                    string errMsg = K2Configuration.VerifyHostAddresses(strConfigurationCode, newExpiry, xmlHostAddresses, databaseConnection, m_Logger);
+                                                    if (errMsg == null || errMsg != string.Empty)
                                                     {
                                                         isUpdated = false;
                                                         if (m_Logger != null)
                                                         {
-                                                            m_Logger.LogError(789, idMultiple + " - {DT}", DateTime.UtcNow.ToLongDateString());
+                                                            m_Logger.LogError(789, errMsg + " - {DT}", DateTime.UtcNow.ToLongDateString());
                                                         }
                                                     }
                                                 }
@@ -986,13 +986,13 @@ namespace K2_ServerAPI.Controllers
                                                 // We verify the company databases
                                                 if (isUpdated)
                                                 {
-                                                    string idMultiple = K2Configuration.VerifyCompanyDatabases(strConfigurationCode, newExpiry, xmlCompanyDatabases, databaseConnection, m_Logger);
-                                                    if (idMultiple == null || idMultiple != string.Empty)
+                                                    string errMsg = K2Configuration.VerifyCompanyDatabases(strConfigurationCode, newExpiry, xmlCompanyDatabases, databaseConnection, m_Logger);
+                                                    if (errMsg == null || errMsg != string.Empty)
                                                     {
                                                         isUpdated = false;
                                                         if (m_Logger != null)
                                                         {
-                                                            m_Logger.LogError(790, idMultiple + " - {DT}", DateTime.UtcNow.ToLongDateString());
+                                                            m_Logger.LogError(790, errMsg + " - {DT}", DateTime.UtcNow.ToLongDateString());
                                                         }
                                                     }
                                                 }
@@ -1080,18 +1080,18 @@ namespace K2_ServerAPI.Controllers
                                                     databaseConnection,
                                                     m_Logger,
                                                     out string cfgName,
-                                                    out string cfgNfsName,
+                                                    out string cfgCompany,
                                                     out string cfgMailTo,
-                                                    out string cfgNfsMailTo,
-                                                    out bool cfgThanks,
+                                                    out string cfgDealerMailTo,
+                                                    out bool cfgMail,
                                                     out bool cfgXmlRequest,
-                                                    out bool cfgXmlEncrypted,
-                                                    out bool cfgNfsMail,
-                                                    out bool cfgPrivacy1,
-                                                    out bool cfgPrivacy2,
+                                                    out bool cfgXmlDecrypt,
+                                                    out bool cfgDealerMail,
+                                                    out bool cfgPrivacyRequired,
+                                                    out bool cfgPrivacyOptional,
                                                     out bool isAddOns);
 
-                                                if (cfgThanks || cfgNfsMail)
+                                                if (cfgMail || cfgDealerMail)
                                                 {   // We send the email to the client
                                                     StringBuilder strSubject = new StringBuilder(200);
                                                     if (!isUpdated)
@@ -1114,10 +1114,10 @@ namespace K2_ServerAPI.Controllers
                                                     }
 
                                                     StringBuilder strBody = new StringBuilder(200);
-                                                    string? strCustomer = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_Dear");
-                                                    if (strCustomer != null)
+                                                    string? strFormat = K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_Dear");
+                                                    if (strFormat != null)
                                                     {
-                                                        strBody.AppendFormat(strCustomer, (String.IsNullOrWhiteSpace(cfgNfsName) ? cfgName : cfgNfsName));
+                                                        strBody.AppendFormat(strFormat, (String.IsNullOrWhiteSpace(cfgCompany) ? cfgName : cfgCompany));
                                                     }
                                                     strBody.AppendLine();
                                                     if (isNFS)
@@ -1140,7 +1140,7 @@ namespace K2_ServerAPI.Controllers
                                                     if (cfgXmlRequest)
                                                     {
                                                         strBody.AppendLine();
-                                                        if (cfgXmlEncrypted)
+                                                        if (cfgXmlDecrypt)
                                                         {	// We send the decoded request
                                                             strBody.AppendLine(K2_ServerAPI.Properties.Resources.ResourceManager.GetString("mo_XmlDecrypt"));
                                                         }
@@ -1158,7 +1158,7 @@ namespace K2_ServerAPI.Controllers
                                                         if (cfgXmlRequest)
                                                         {	// We attach the received request to email
                                                             string strFileName = "Cfg" + DateTime.Now.ToString("s", DateTimeFormatInfo.InvariantInfo).Replace("-", "").Replace(":", "");
-                                                            if (cfgXmlEncrypted)
+                                                            if (cfgXmlDecrypt)
                                                             {	// We send the decoded request
                                                                 m_Settings.email.AddAttachment(xmlRequest, strFileName, m_Logger);
                                                             }
@@ -1169,7 +1169,7 @@ namespace K2_ServerAPI.Controllers
                                                             }
                                                         }
 
-                                                        m_Settings.email.Send((cfgThanks ? cfgMailTo : ""), (cfgNfsMail ? cfgNfsMailTo : ""), "", strSubject.ToString(), strBody.ToString(), m_Logger).Wait();
+                                                        m_Settings.email.Send((cfgMail ? cfgMailTo : ""), (cfgDealerMail ? cfgDealerMailTo : ""), "", strSubject.ToString(), strBody.ToString(), m_Logger).Wait();
                                                     }
                                                 }
                                             }
