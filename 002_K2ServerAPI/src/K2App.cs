@@ -124,14 +124,14 @@ namespace K2_ServerAPI
         /// <summary>
         /// Gets the session expiry date and time (by default 4 hours in the future).
         /// </summary>
-        public DateTime expiry { get; private set; } = DateTime.Now.AddHours(4f);
+        public DateTime expiry { get; private set; } = DateTime.Now.AddHours(4);
 
         /// <summary>
         /// Renew shared user session expiry date and time.
         /// </summary>
         internal void Renew()
         {
-            expiry = DateTime.Now.AddHours(4f);
+            expiry = DateTime.Now.AddHours(4);
         }
     }
 }

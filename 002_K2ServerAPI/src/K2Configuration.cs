@@ -42,7 +42,7 @@ namespace K2_ServerAPI
             d = System.DateTime.Now.AddHours(dh);
 
             //se il giorno è domenica, sposta l'expiry al lunedì stesso orario
-            if (((int)d.DayOfWeek) == (int)DayOfWeek.Sunday)
+            if (d.DayOfWeek == DayOfWeek.Sunday)
                 d = d.AddDays(1);
             else
             if (d.DayOfWeek == DayOfWeek.Saturday)

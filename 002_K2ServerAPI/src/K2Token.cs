@@ -20,7 +20,7 @@ namespace K2_ServerAPI
         /// <summary>
         /// Get the token expiry date and time (by default 30 minutes in the future).
         /// </summary>
-        private DateTime m_Expiry = DateTime.Now.AddMinutes(30f);
+        private DateTime m_Expiry = DateTime.Now.AddMinutes(30);
 
         /// <summary>
         /// Gets the string token

@@ -44,7 +44,7 @@ namespace K2Service
                             JsonNode jn = json["settings"];
                             if (jn != null)
                             {
-                                JsonNode cr = (JsonNode)jn["custRel"];
+                                JsonNode cr = jn["custRel"];
                                 if (cr != null)
                                     custRel = (int)cr;
                                 // A missing custRel counts as 0, so a custom file lacking the
