@@ -26,11 +26,11 @@ namespace UPRequestServiceAPIweb
     {
       if (m_AccountManagers != null && m_AccountManagers.Count > 0)
       {
-        foreach (MagoWebAccountManager m_AccountManager in m_AccountManagers.AllAccountManagerValues)
+        foreach (MagoWebAccountManager accountManager in m_AccountManagers.AllAccountManagerValues)
         {
           // Non-single-login sessions stay open between requests and are closed only here.
-          if (!m_AccountManager.WebService.singlelogin.HasValue || !m_AccountManager.WebService.singlelogin.Value)
-            m_AccountManager.Logout();
+          if (!accountManager.WebService.singlelogin.HasValue || !accountManager.WebService.singlelogin.Value)
+            accountManager.Logout();
         }
       }
     }
